@@ -23,6 +23,7 @@ using Microsoft.Extensions.Logging;
 using OllamaSharp;
 using OpenAI;
 using OpenAI.Chat;
+using ChatMessage = Microsoft.Extensions.AI.ChatMessage;
 
 namespace IxviVex.Agent;
 
@@ -356,7 +357,7 @@ public static class AgentFrameworkHost
                 : method.Name;
             // A null target means every tool method must be static.
             return AIFunctionFactory.Create(method, target: null, name: functionName, serializerOptions: toolSerializerOptions);
-        }).ToList();
+        }).ToList<AITool>();
 
         var cacheKey = BuildAgentCacheKey(provider, apiKey, endpoint, modelId, conversationId, tools);
 
