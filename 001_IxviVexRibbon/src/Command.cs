@@ -98,11 +98,19 @@ public sealed class Command : IExternalApplication
     {
         try
         {
-            buttonData.LargeImage = SharedUtils.ImageLoader.Load(resourceName);
+            SetLoadedImage(buttonData, resourceName);
         }
         catch
         {
         }
+    }
+
+    // SharedUtils (and WPF) load when this method is compiled, which happens inside the caller's
+    // try, so a failed load is absorbed there.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void SetLoadedImage(PushButtonData buttonData, string resourceName)
+    {
+        buttonData.LargeImage = SharedUtils.ImageLoader.Load(resourceName);
     }
 
     public Result OnStartup(UIControlledApplication application)

@@ -514,7 +514,7 @@ public static class AgentFrameworkHost
             outputTokens = Math.Max(1, (long)Math.Ceiling(text.Length / 3.8));
         }
 
-        return JsonSerializer.Serialize(new { response = text, inputTokens, outputTokens });
+        return JsonSerializer.Serialize(new { text, inputTokens, outputTokens });
     }
 
     private sealed record AgentMessage(string Role, string Content);

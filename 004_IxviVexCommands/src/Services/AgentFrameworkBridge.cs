@@ -32,8 +32,8 @@ namespace IxviVex.Commands.Services
             return provider
                 is AIProvider.OpenAI
                 or AIProvider.Gemini
-                or AIProvider.Anthropic
-                or AIProvider.Local;
+                or AIProvider.Claude
+                or AIProvider.Ollama;
         }
 
         public static async Task<AIChatResponse> RunAsync(
@@ -52,7 +52,7 @@ namespace IxviVex.Commands.Services
             AIProviderProfile profile = AISettingsStore.Load().GetProfile(provider);
             // The local provider is sent an empty key. For other providers a missing key becomes
             // an empty string rather than null.
-            string apiKey = provider == AIProvider.Local
+            string apiKey = provider == AIProvider.Ollama
                 ? ""
                 : AISettingsStore.LoadApiKey(provider) ?? "";
             string endpoint = string.IsNullOrWhiteSpace(profile.Endpoint)

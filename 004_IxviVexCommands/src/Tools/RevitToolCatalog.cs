@@ -241,7 +241,12 @@ namespace IxviVex.Commands.Tools
             // In C#, a static class is compiled as abstract and sealed. So the tools found here
             // are the public static methods of static classes named "...Tool" in this namespace or
             // below, and only those that return Task<string>.
-            MethodInfo[] methods = typeof(RevitToolCatalog).Assembly.GetTypes()
+            // GetTypes throws where a type's base cannot load (the WPF windows where there is no
+            // desktop runtime); the tools are taken from the types that did load.
+            Type[] types;
+            try { types = typeof(RevitToolCatalog).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.OfType<Type>().ToArray(); }
+            MethodInfo[] methods = types
                 .Where(type => type.IsClass
                     && type.IsAbstract
                     && type.IsSealed

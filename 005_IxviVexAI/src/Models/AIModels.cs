@@ -15,7 +15,7 @@ public sealed record AIChatMessage(AIChatRole Role, string Content, DateTimeOffs
     public static AIChatMessage Assistant(string content) => new(AIChatRole.Assistant, content, DateTimeOffset.UtcNow);
 }
 
-public sealed record AIChatResponse(string Text, AIChatTokenUsage TokenUsage);
+public sealed record AIChatResponse(string Text, AIChatTokenUsage? TokenUsage = null);
 
 public sealed record AIChatTokenUsage(long InputTokens, long OutputTokens);
 
