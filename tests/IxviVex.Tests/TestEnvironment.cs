@@ -16,7 +16,8 @@ internal static class TestEnvironment
         Home = Path.Combine(Path.GetTempPath(), "ixvivex-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // Created here: on Linux GetFolderPath gives an empty path for a folder that does not exist.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
     }
 }
