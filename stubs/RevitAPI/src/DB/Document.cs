@@ -66,6 +66,12 @@ public partial class Document : IDisposable
         EnsureModifiable();
         element.Id = new ElementId(_nextId++);
         element.Document = this;
+        // Every model instance has Comments and Mark, as in Revit.
+        if (element is not ElementType && element.Category?.CategoryType == CategoryType.Model && element.get_Parameter(BuiltInParameter.ALL_MODEL_MARK) is null)
+        {
+            element.AddParameter(Parameter.Text(element, "Comments", BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
+            element.AddParameter(Parameter.Text(element, "Mark", BuiltInParameter.ALL_MODEL_MARK));
+        }
         _elements.Add(element.Id.Value, element);
         RecordUndo(() => _elements.Remove(element.Id.Value));
         return element;
