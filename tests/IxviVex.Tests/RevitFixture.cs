@@ -53,3 +53,27 @@ public sealed class RevitFixture : IDisposable
 public sealed class RevitCollection : ICollectionFixture<RevitFixture>
 {
 }
+
+/// <summary>Model content for test setups, built with the stand-in's element constructors inside a transaction.</summary>
+internal static class TestModel
+{
+    public static double Mm(double millimetres) => millimetres / 304.8;
+
+    public static Level Level(Document document, string name) =>
+        new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().First(l => l.Name == name);
+
+    /// <summary>
+    /// A straight curve element (a new Pipe, Wall, ...) from (x0, y0) to (x1, y1) in millimetres at the level,
+    /// of the document's first type of its category.
+    /// </summary>
+    public static T AddCurve<T>(Document document, T element, string levelName, double x0, double y0, double x1, double y1)
+        where T : Element
+    {
+        var level = Level(document, levelName);
+        element.Location = new LocationCurve(Line.CreateBound(new XYZ(Mm(x0), Mm(y0), level.Elevation), new XYZ(Mm(x1), Mm(y1), level.Elevation)));
+        element.LevelIdValue = level.Id;
+        element.TypeIdValue = new FilteredElementCollector(document).WhereElementIsElementType()
+            .First(t => t is not FamilySymbol && t.Category?.BuiltInCategory == element.BuiltInCategoryValue).Id;
+        return document.AddElement(element);
+    }
+}
