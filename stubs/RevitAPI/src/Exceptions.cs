@@ -46,14 +46,3 @@ public class ModificationOutsideTransactionException : ModificationForbiddenExce
 {
     public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
 }
-
-public class InvalidObjectException : InvalidOperationException
-{
-    public InvalidObjectException() : base("The referenced object is not valid, possibly because it has been deleted from the database, or its creation was undone.") { }
-}
-
-public class OperationCanceledException : ApplicationException
-{
-    public OperationCanceledException() { }
-    public OperationCanceledException(string message) : base(message) { }
-}

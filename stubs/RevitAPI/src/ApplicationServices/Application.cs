@@ -45,7 +45,6 @@ namespace Autodesk.Revit.ApplicationServices
         private readonly List<Document> _items = new();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public bool Contains(Document item) => _items.Contains(item);
         public bool Insert(Document item) { if (_items.Contains(item)) return false; _items.Add(item); return true; }
         public int Erase(Document item) => _items.Remove(item) ? 1 : 0;
         public IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();

@@ -85,9 +85,6 @@ namespace Autodesk.Revit.DB
 
         public ISet<ElementId> GetTaggedLocalElementIds() => TaggedReferences.Select(r => r.ElementId).ToHashSet();
 
-        public ICollection<Element> GetTaggedLocalElements() =>
-            TaggedReferences.Select(r => Document.GetElement(r.ElementId)).OfType<Element>().ToList();
-
         /// <summary>Only a free leader end has a position of its own; an attached one follows its element.</summary>
         public XYZ GetLeaderEnd(Reference referenceTagged)
         {
@@ -104,11 +101,6 @@ namespace Autodesk.Revit.DB
             var had = _leaderElbows.TryGetValue(key, out var old);
             Modify(() => _leaderElbows[key] = elbowPosition, () => { if (had) _leaderElbows[key] = old!; else _leaderElbows.Remove(key); });
         }
-
-        public XYZ GetLeaderElbow(Reference referenceTagged) =>
-            _leaderElbows.TryGetValue(referenceTagged.ElementId, out var elbow)
-                ? elbow
-                : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The leader has no elbow.");
 
         public override BoundingBoxXYZ? get_BoundingBox(View? view) => new() { Min = _headPosition, Max = _headPosition };
 
@@ -183,9 +175,7 @@ namespace Autodesk.Revit.DB
 
         public Curve Curve { get; }
         public ReferenceArray References { get; }
-        public View View => (View)Document.GetElement(OwnerViewId)!;
         public DimensionType DimensionType => (DimensionType)Document.GetElement(TypeIdValue)!;
-        public int NumberOfSegments => References.Size > 2 ? References.Size - 1 : 0;
 
         public override BoundingBoxXYZ? get_BoundingBox(View? view) => BoundingBoxXYZ.Around(new[] { Curve.GetEndPoint(0), Curve.GetEndPoint(1) });
 

@@ -65,22 +65,6 @@ public partial class ElementOwnerViewFilter : ElementFilter
     internal override bool Matches(Element element) => element.OwnerViewId == _viewId;
 }
 
-public partial class LogicalOrFilter : ElementFilter
-{
-    private readonly List<ElementFilter> _filters;
-    public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2) : this(new List<ElementFilter> { filter1, filter2 }) { }
-    public LogicalOrFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-    internal override bool Matches(Element element) => _filters.Any(f => f.PassesFilter(element));
-}
-
-public partial class LogicalAndFilter : ElementFilter
-{
-    private readonly List<ElementFilter> _filters;
-    public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : this(new List<ElementFilter> { filter1, filter2 }) { }
-    public LogicalAndFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-    internal override bool Matches(Element element) => _filters.All(f => f.PassesFilter(element));
-}
-
 public partial class FilteredElementCollector : IEnumerable<Element>, IDisposable
 {
     private readonly Document _document;
@@ -99,30 +83,15 @@ public partial class FilteredElementCollector : IEnumerable<Element>, IDisposabl
         _filters.Add(view.ShowsElement);
     }
 
-    public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) : this(document)
-    {
-        var ids = elementIds.ToHashSet();
-        _filters.Add(e => ids.Contains(e.Id));
-    }
-
     public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
     public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-    public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
     public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter());
     public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
     public FilteredElementCollector OwnedByView(ElementId viewId) => WherePasses(new ElementOwnerViewFilter(viewId));
-    public FilteredElementCollector WhereElementIsViewIndependent() => WherePasses(new ElementOwnerViewFilter(ElementId.InvalidElementId));
 
     public FilteredElementCollector WherePasses(ElementFilter filter)
     {
         _filters.Add(filter.PassesFilter);
-        return this;
-    }
-
-    public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-    {
-        var ids = idsToExclude.ToHashSet();
-        _filters.Add(e => !ids.Contains(e.Id));
         return this;
     }
 
@@ -131,7 +100,6 @@ public partial class FilteredElementCollector : IEnumerable<Element>, IDisposabl
     public IList<Element> ToElements() => Matching().ToList();
     public ICollection<ElementId> ToElementIds() => Matching().Select(e => e.Id).ToList();
     public Element? FirstElement() => Matching().FirstOrDefault();
-    public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
     public int GetElementCount() => Matching().Count();
     public IEnumerator<Element> GetEnumerator() => Matching().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

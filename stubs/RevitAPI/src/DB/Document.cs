@@ -53,8 +53,6 @@ public partial class Document : IDisposable
 
     public Element? GetElement(ElementId id) => id is not null && _elements.TryGetValue(id.Value, out var e) ? e : null;
 
-    public Element? GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
-
     public Element? GetElement(Reference reference) => GetElement(reference.ElementId);
 
     /// <summary>
@@ -189,8 +187,6 @@ public partial class Document : IDisposable
         Application.Documents.Erase(this);
         return true;
     }
-
-    public bool Close() => Close(true);
 
     public void Dispose() { }
 }

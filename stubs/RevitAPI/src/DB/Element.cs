@@ -22,8 +22,6 @@ public partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
 
     public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);
     public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
-    public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
-    public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
 }
 
 /// <summary>
@@ -39,11 +37,9 @@ public partial class Element : IDisposable
 
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
     public Document Document { get; internal set; } = null!;
-    public string UniqueId { get; } = Guid.NewGuid().ToString();
     public bool IsValidObject => Document is not null && Document.Contains(this);
     public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
     public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-    public bool Pinned { get; set; }
 
     /// <summary>The element's built-in category; INVALID for elements that have none.</summary>
     internal BuiltInCategory BuiltInCategoryValue { get; set; } = BuiltInCategory.INVALID;
@@ -181,8 +177,6 @@ public partial class ElementType : Element
     internal string? FamilyNameValue { get; set; }
 
     public virtual string FamilyName => FamilyNameValue ?? string.Empty;
-    public bool CanBeDeleted => true;
-    public bool CanBeRenamed => true;
 }
 
 public partial class ElementSet : IEnumerable
@@ -191,9 +185,6 @@ public partial class ElementSet : IEnumerable
     public int Size => _items.Count;
     public bool IsEmpty => _items.Count == 0;
     public bool Insert(Element element) { if (_items.Contains(element)) return false; _items.Add(element); return true; }
-    public int Erase(Element element) => _items.Remove(element) ? 1 : 0;
-    public bool Contains(Element element) => _items.Contains(element);
-    public void Clear() => _items.Clear();
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
@@ -211,9 +202,7 @@ public partial class Category
     public ElementId Id { get; }
     public BuiltInCategory BuiltInCategory { get; }
     public CategoryType CategoryType { get; }
-    public Category? Parent => null;
     public bool IsTagCategory => Name.EndsWith(" Tags", StringComparison.Ordinal);
-    public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
 
     /// <summary>Internal categories (views, sheets, project information) have no visibility control.</summary>
     public bool get_AllowsVisibilityControl(View view) => CategoryType is CategoryType.Model or CategoryType.Annotation;
@@ -232,8 +221,6 @@ public partial class Categories : IEnumerable
     public int Size => _items.Count;
     public bool IsEmpty => _items.Count == 0;
     public Category? get_Item(BuiltInCategory categoryId) => Find(categoryId);
-    public Category? get_Item(string name) => _items.FirstOrDefault(c => c.Name == name);
-    public bool Contains(string name) => _items.Any(c => c.Name == name);
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 
     internal Category? Find(BuiltInCategory categoryId) =>
@@ -371,8 +358,6 @@ public partial class Instance : Element
         transform.BasisY = new XYZ(-Math.Sin(angle), Math.Cos(angle), 0);
         return transform;
     }
-
-    public Transform GetTotalTransform() => GetTransform();
 }
 
 public partial class FamilyInstance : Instance
@@ -382,7 +367,6 @@ public partial class FamilyInstance : Instance
     internal ElementId HostId { get; set; } = ElementId.InvalidElementId;
 
     public FamilySymbol Symbol => (FamilySymbol)Document.GetElement(TypeIdValue)!;
-    public Element? Host => Document.GetElement(HostId);
 
     /// <summary>The symbol's lines placed by the instance, inside one geometry instance as Revit gives them.</summary>
     public override GeometryElement? get_Geometry(Options options)

@@ -18,10 +18,7 @@ public partial class XYZ
     public static XYZ BasisY { get; } = new(0, 1, 0);
     public static XYZ BasisZ { get; } = new(0, 0, 1);
 
-    public double this[int index] => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(index)) };
-
     public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-    public bool IsZeroLength() => GetLength() < 1e-9;
 
     /// <summary>A zero vector stays zero, as in Revit.</summary>
     public XYZ Normalize()
@@ -30,22 +27,11 @@ public partial class XYZ
         return length < 1e-9 ? Zero : new XYZ(X / length, Y / length, Z / length);
     }
 
-    public XYZ Add(XYZ source) => this + source;
-    public XYZ Subtract(XYZ source) => this - source;
-    public XYZ Multiply(double value) => this * value;
-    public XYZ Divide(double value) => this / value;
-    public XYZ Negate() => -this;
     public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
     public XYZ CrossProduct(XYZ source) => new(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
     public double DistanceTo(XYZ source) => (this - source).GetLength();
     public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
     public bool IsAlmostEqualTo(XYZ source, double tolerance) => DistanceTo(source) <= tolerance;
-
-    public double AngleTo(XYZ source)
-    {
-        var denominator = GetLength() * source.GetLength();
-        return denominator < 1e-12 ? 0 : Math.Acos(Math.Clamp(DotProduct(source) / denominator, -1, 1));
-    }
 
     public static XYZ operator +(XYZ a, XYZ b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static XYZ operator -(XYZ a, XYZ b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -64,18 +50,10 @@ public partial class UV
     public double U { get; }
     public double V { get; }
     public static UV Zero { get; } = new(0, 0);
-    public static UV operator +(UV a, UV b) => new(a.U + b.U, a.V + b.V);
-    public static UV operator -(UV a, UV b) => new(a.U - b.U, a.V - b.V);
-    public static UV operator *(UV a, double value) => new(a.U * value, a.V * value);
 }
 
 public partial class Transform
 {
-    public Transform(Transform source)
-    {
-        Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-    }
-
     private Transform() { }
 
     public static Transform Identity => new();
@@ -86,7 +64,6 @@ public partial class Transform
     public XYZ BasisX { get; set; } = XYZ.BasisX;
     public XYZ BasisY { get; set; } = XYZ.BasisY;
     public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-    public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
     public XYZ OfPoint(XYZ point) => Origin + OfVector(point);
     public XYZ OfVector(XYZ vector) => BasisX * vector.X + BasisY * vector.Y + BasisZ * vector.Z;
@@ -125,10 +102,6 @@ public partial class Outline
     public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
     public XYZ MinimumPoint { get; set; }
     public XYZ MaximumPoint { get; set; }
-    public bool Contains(XYZ point, double tolerance) =>
-        point.X >= MinimumPoint.X - tolerance && point.X <= MaximumPoint.X + tolerance &&
-        point.Y >= MinimumPoint.Y - tolerance && point.Y <= MaximumPoint.Y + tolerance &&
-        point.Z >= MinimumPoint.Z - tolerance && point.Z <= MaximumPoint.Z + tolerance;
 }
 
 public partial class Color
@@ -137,13 +110,10 @@ public partial class Color
     public byte Red { get; set; }
     public byte Green { get; set; }
     public byte Blue { get; set; }
-    public bool IsValid => true;
 }
 
 public abstract partial class GeometryObject
 {
-    public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
-    public bool IsElementGeometry => true;
 }
 
 public abstract partial class Curve : GeometryObject
@@ -154,7 +124,6 @@ public abstract partial class Curve : GeometryObject
     internal Reference?[] EndPointReferences { get; } = new Reference?[2];
 
     public abstract double Length { get; }
-    public bool IsBound => true;
     public abstract XYZ GetEndPoint(int index);
 
     /// <summary>A normalized parameter runs from 0 to 1 along the curve; otherwise the parameter is a length.</summary>
@@ -264,17 +233,13 @@ public partial class Reference
 
     internal ReferenceKind Kind { get; }
     public ElementId ElementId { get; }
-    public ElementId LinkedElementId => ElementId.InvalidElementId;
 }
 
 public partial class ReferenceArray : IEnumerable
 {
     private readonly List<Reference> _items = new();
     public int Size => _items.Count;
-    public bool IsEmpty => _items.Count == 0;
     public void Append(Reference reference) => _items.Add(reference);
-    public Reference get_Item(int index) => _items[index];
-    public void Clear() => _items.Clear();
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
     internal IReadOnlyList<Reference> Items => _items;
 }

@@ -69,7 +69,6 @@ public partial class Parameter
     public StorageType StorageType { get; }
     public bool IsReadOnly { get; }
     public bool IsShared => false;
-    public bool UserModifiable => !IsReadOnly;
     public ElementId Id => Definition is InternalDefinition { BuiltInParameter: not BuiltInParameter.INVALID } d
         ? new ElementId(d.BuiltInParameter)
         : ElementId.InvalidElementId;

@@ -1,5 +1,4 @@
-// Part of the Revit API stand-in (RevitAPI.dll): transactions, sub-transactions and groups over the document's
-// undo log, and failure handling: failures posted in a transaction go to its preprocessor at commit, and the
+// Part of the Revit API stand-in (RevitAPI.dll): transactions over the document's undo log, and failure handling: failures posted in a transaction go to its preprocessor at commit, and the
 // warnings left over become the document's warnings.
 namespace Autodesk.Revit.DB;
 
@@ -22,10 +21,8 @@ public partial class Transaction : IDisposable
     internal List<FailureMessage> PendingFailures { get; } = new();
 
     public TransactionStatus GetStatus() => _status;
-    public string GetName() => Name;
     public bool HasStarted() => _status != TransactionStatus.Uninitialized;
     public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-    public bool IsValidObject => true;
 
     public FailureHandlingOptions GetFailureHandlingOptions() => _options.Copy();
 
@@ -43,8 +40,6 @@ public partial class Transaction : IDisposable
         _document.UndoScopes.Push(new List<Action>());
         return _status = TransactionStatus.Started;
     }
-
-    public TransactionStatus Start(string name) => Start();
 
     /// <summary>
     /// Runs the failures posted in this transaction through the preprocessor; warnings it leaves are kept as
@@ -72,12 +67,6 @@ public partial class Transaction : IDisposable
         return _status = TransactionStatus.Committed;
     }
 
-    public TransactionStatus Commit(FailureHandlingOptions options)
-    {
-        SetFailureHandlingOptions(options);
-        return Commit();
-    }
-
     public TransactionStatus RollBack()
     {
         EnsureOpen();
@@ -85,18 +74,11 @@ public partial class Transaction : IDisposable
         return _status = TransactionStatus.RolledBack;
     }
 
-    public TransactionStatus RollBack(FailureHandlingOptions options) => RollBack();
-
     private void EnsureOpen()
     {
         if (_status != TransactionStatus.Started)
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started yet or has already ended.");
-        if (_document.UndoScopes.Count > 0 && _document.OpenTransaction == this && HasOpenSubTransaction)
-            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has a sub-transaction that has not ended.");
     }
-
-    internal int OpenSubTransactions { get; set; }
-    private bool HasOpenSubTransaction => OpenSubTransactions > 0;
 
     private void End(bool keep)
     {
@@ -106,80 +88,6 @@ public partial class Transaction : IDisposable
     }
 
     /// <summary>A transaction left open is rolled back when disposed, as Revit does.</summary>
-    public void Dispose()
-    {
-        if (_status == TransactionStatus.Started) RollBack();
-    }
-}
-
-public partial class SubTransaction : IDisposable
-{
-    private readonly Document _document;
-    private TransactionStatus _status = TransactionStatus.Uninitialized;
-
-    public SubTransaction(Document document) { _document = document; }
-
-    public TransactionStatus GetStatus() => _status;
-
-    public TransactionStatus Start()
-    {
-        var owner = _document.OpenTransaction
-            ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("A sub-transaction can only be started inside an open transaction.");
-        owner.OpenSubTransactions++;
-        _document.UndoScopes.Push(new List<Action>());
-        return _status = TransactionStatus.Started;
-    }
-
-    public TransactionStatus Commit() => End(keep: true, TransactionStatus.Committed);
-
-    public TransactionStatus RollBack() => End(keep: false, TransactionStatus.RolledBack);
-
-    private TransactionStatus End(bool keep, TransactionStatus status)
-    {
-        if (_status != TransactionStatus.Started)
-            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The sub-transaction has not been started or has already ended.");
-        _document.EndScope(keep);
-        _document.OpenTransaction!.OpenSubTransactions--;
-        return _status = status;
-    }
-
-    public void Dispose()
-    {
-        if (_status == TransactionStatus.Started) RollBack();
-    }
-}
-
-public partial class TransactionGroup : IDisposable
-{
-    private readonly Document _document;
-    private TransactionStatus _status = TransactionStatus.Uninitialized;
-
-    public TransactionGroup(Document document) : this(document, string.Empty) { }
-    public TransactionGroup(Document document, string name) { _document = document; Name = name; }
-
-    public string Name { get; }
-    public TransactionStatus GetStatus() => _status;
-
-    public TransactionStatus Start()
-    {
-        if (_document.OpenTransaction is not null)
-            throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction group cannot be started while a transaction is open.");
-        _document.UndoScopes.Push(new List<Action>());
-        return _status = TransactionStatus.Started;
-    }
-
-    public TransactionStatus Commit() => End(keep: true, TransactionStatus.Committed);
-    public TransactionStatus Assimilate() => End(keep: true, TransactionStatus.Committed);
-    public TransactionStatus RollBack() => End(keep: false, TransactionStatus.RolledBack);
-
-    private TransactionStatus End(bool keep, TransactionStatus status)
-    {
-        if (_status != TransactionStatus.Started || _document.OpenTransaction is not null)
-            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction group cannot be ended now.");
-        _document.EndScope(keep);
-        return _status = status;
-    }
-
     public void Dispose()
     {
         if (_status == TransactionStatus.Started) RollBack();

@@ -30,10 +30,8 @@ public static partial class UnitTypeId
     public static ForgeTypeId Meters { get; } = Unit("meters");
     public static ForgeTypeId SquareFeet { get; } = Unit("squareFeet");
     public static ForgeTypeId SquareMeters { get; } = Unit("squareMeters");
-    public static ForgeTypeId SquareMillimeters { get; } = Unit("squareMillimeters");
     public static ForgeTypeId CubicFeet { get; } = Unit("cubicFeet");
     public static ForgeTypeId CubicMeters { get; } = Unit("cubicMeters");
-    public static ForgeTypeId Liters { get; } = Unit("liters");
     public static ForgeTypeId Radians { get; } = Unit("radians");
     public static ForgeTypeId Degrees { get; } = Unit("degrees");
 }
@@ -46,7 +44,6 @@ public static partial class SpecTypeId
     public static ForgeTypeId Area { get; } = Spec("area");
     public static ForgeTypeId Volume { get; } = Spec("volume");
     public static ForgeTypeId Angle { get; } = Spec("angle");
-    public static ForgeTypeId Number { get; } = new("autodesk.spec:spec.float64-2.0.0");
     public static ForgeTypeId PipeSize { get; } = Spec("piping:pipeSize");
     public static ForgeTypeId DuctSize { get; } = Spec("hvac:ductSize");
 
@@ -64,11 +61,6 @@ public static partial class SpecTypeId
     {
         public static ForgeTypeId YesNo { get; } = new("autodesk.spec:spec.bool-1.0.0");
     }
-
-    public static class Reference
-    {
-        public static ForgeTypeId Material { get; } = new("autodesk.spec.aec:material-1.0.0");
-    }
 }
 
 public static partial class UnitUtils
@@ -84,10 +76,8 @@ public static partial class UnitUtils
         [UnitTypeId.Meters] = 0.3048,
         [UnitTypeId.SquareFeet] = 1,
         [UnitTypeId.SquareMeters] = 0.3048 * 0.3048,
-        [UnitTypeId.SquareMillimeters] = 304.8 * 304.8,
         [UnitTypeId.CubicFeet] = 1,
         [UnitTypeId.CubicMeters] = 0.3048 * 0.3048 * 0.3048,
-        [UnitTypeId.Liters] = 0.3048 * 0.3048 * 0.3048 * 1000,
         [UnitTypeId.Radians] = 1,
         [UnitTypeId.Degrees] = 180 / Math.PI,
     };
@@ -100,9 +90,4 @@ public static partial class UnitUtils
     public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
 
     public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
-
-    public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
-        ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
-
-    public static bool IsUnit(ForgeTypeId forgeTypeId) => forgeTypeId is not null && PerInternalUnit.ContainsKey(forgeTypeId);
 }

@@ -56,11 +56,9 @@ public partial class View : Element
     internal ViewType ViewTypeValue { get; }
     public ViewType ViewType => ViewTypeValue;
     public bool IsTemplate { get; internal set; }
-    public bool CanBePrinted => true;
     public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
     public XYZ RightDirection { get; internal set; } = XYZ.BasisX;
     public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
-    public XYZ Origin { get; internal set; } = XYZ.Zero;
 
     public Level? GenLevel => Document?.GetElement(LevelIdValue) as Level;
 
@@ -81,13 +79,13 @@ public partial class View : Element
         set => get_Parameter(BuiltInParameter.VIEW_DISCIPLINE)!.Set((int)value);
     }
 
-    /// <summary>View names are unique among the document's views, as Revit requires.</summary>
+    /// <summary>View names are unique among the document's views of one view type, as Revit requires.</summary>
     public override string Name
     {
         get => base.Name;
         set
         {
-            if (Document is not null && Document.AllElements.OfType<View>().Any(v => v != this && v.GetType() == GetType() && v.Name == value))
+            if (Document is not null && Document.AllElements.OfType<View>().Any(v => v != this && v.ViewType == ViewType && v.Name == value))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Name must be unique.", nameof(value));
             base.Name = value;
         }
@@ -126,8 +124,6 @@ public partial class View : Element
     public bool CanCategoryBeHidden(ElementId categoryId) =>
         Category.GetCategory(Document, categoryId) is { } category && category.get_AllowsVisibilityControl(this) && this is not ViewSheet;
 
-    public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId.Value);
-
     public void SetCategoryHidden(ElementId categoryId, bool hide)
     {
         if (!CanCategoryBeHidden(categoryId))
@@ -153,15 +149,10 @@ public partial class View : Element
         Document.RecordUndo(() => removed.ForEach(id => _hiddenElements.Add(id)));
     }
 
-    public bool IsElementHidden(ElementId elementId) => _hiddenElements.Contains(elementId);
-
     // Temporary hide/isolate is view state, not model data: Revit neither needs nor records a transaction.
     public void HideElementsTemporary(ICollection<ElementId> elementIds) => _temporaryHidden.UnionWith(elementIds);
 
     public void IsolateElementsTemporary(ICollection<ElementId> elementIds) => _temporaryIsolated = elementIds.ToHashSet();
-
-    public void IsolateCategoriesTemporary(ICollection<ElementId> categoryIds) =>
-        _temporaryIsolated = Document.AllElements.Where(e => e.Category is { } c && categoryIds.Contains(c.Id)).Select(e => e.Id).ToHashSet();
 
     public bool IsInTemporaryViewMode(TemporaryViewMode mode) =>
         mode == TemporaryViewMode.TemporaryHideIsolate && (_temporaryHidden.Count > 0 || _temporaryIsolated is not null);
@@ -225,7 +216,7 @@ public partial class ViewPlan : View
             _ => ViewType.FloorPlan,
         };
         var name = level.Name;
-        for (var n = 1; document.AllElements.OfType<ViewPlan>().Any(v => v.Name == name); n++) name = level.Name + " (" + n + ")";
+        for (var n = 1; document.AllElements.OfType<ViewPlan>().Any(v => v.ViewType == viewType && v.Name == name); n++) name = level.Name + " (" + n + ")";
         var plan = new ViewPlan(viewType) { TypeIdValue = type.Id, LevelIdValue = level.Id };
         plan.Name = name;
         return document.AddElement(plan);
@@ -251,8 +242,6 @@ public partial class View3D : View
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("A perspective view cannot be locked.");
         Modify(() => IsLocked = true, () => IsLocked = false);
     }
-
-    public void Unlock() => Modify(() => IsLocked = false, () => IsLocked = true);
 
     public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
     {
@@ -311,9 +300,6 @@ public partial class ViewSheet : View
     public ISet<ElementId> GetAllViewports() =>
         Document.AllElements.OfType<Viewport>().Where(vp => vp.SheetId == Id).Select(vp => vp.Id).ToHashSet();
 
-    public ISet<ElementId> GetAllPlacedViews() =>
-        Document.AllElements.OfType<Viewport>().Where(vp => vp.SheetId == Id).Select(vp => vp.ViewId).ToHashSet();
-
     /// <summary>A new sheet numbered after the last one, with an instance of the title block if one is given.</summary>
     public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
     {
@@ -364,8 +350,6 @@ public partial class Viewport : Element
     public ElementId SheetId => OwnerViewId;
 
     public override string Name => Document.GetElement(ViewId)?.Name ?? string.Empty;
-
-    public XYZ GetBoxCenter() => _boxCenter;
 
     public void SetBoxCenter(XYZ newCenterPoint)
     {

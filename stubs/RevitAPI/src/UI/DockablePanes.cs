@@ -16,7 +16,6 @@ public enum DockPosition { Top = 56, Bottom = 57, Left = 58, Right = 59, Floatin
 public partial class DockablePaneState
 {
     public DockPosition DockPosition { get; set; } = DockPosition.Tabbed;
-    public DockablePaneId? TabBehind { get; set; }
     public int MinimumWidth { get; set; }
     public int MinimumHeight { get; set; }
 }

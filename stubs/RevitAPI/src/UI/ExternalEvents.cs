@@ -28,8 +28,6 @@ public partial class ExternalEvent : IDisposable
     public static ExternalEvent Create(IExternalEventHandler handler) =>
         new(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(handler)));
 
-    public static ExternalEvent CreateJournalable(IExternalEventHandler handler) => Create(handler);
-
     public bool IsPending
     {
         get { lock (_gate) return _pending; }

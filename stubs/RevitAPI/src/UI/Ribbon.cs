@@ -12,13 +12,11 @@ public abstract partial class RibbonItemData
 public abstract partial class ButtonData : RibbonItemData
 {
     // Images are kept as plain objects so that copying them never loads WPF, which is not here.
-    internal object? ImageValue;
     internal object? LargeImageValue;
 
     internal ButtonData(string name, string text) : base(name) { Text = text; }
 
     public string Text { get; set; }
-    public System.Windows.Media.ImageSource? Image { get => (System.Windows.Media.ImageSource?)ImageValue; set => ImageValue = value; }
     public System.Windows.Media.ImageSource? LargeImage { get => (System.Windows.Media.ImageSource?)LargeImageValue; set => LargeImageValue = value; }
 }
 
@@ -32,7 +30,6 @@ public partial class PushButtonData : ButtonData
 
     public string AssemblyName { get; set; }
     public string ClassName { get; set; }
-    public string? AvailabilityClassName { get; set; }
 }
 
 public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ToggleButton = 3, RadioButtonGroup = 4, ComboBox = 5, TextBox = 6 }
@@ -50,24 +47,19 @@ public abstract partial class RibbonItem
     public string? ItemText { get; set; }
     public string? ToolTip { get; set; }
     public string? LongDescription { get; set; }
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
     public abstract RibbonItemType ItemType { get; }
 }
 
 public abstract partial class ButtonItem : RibbonItem
 {
-    internal object? ImageValue;
     internal object? LargeImageValue;
 
     internal ButtonItem(ButtonData data) : base(data)
     {
         ItemText = data.Text;
-        ImageValue = data.ImageValue;
         LargeImageValue = data.LargeImageValue;
     }
 
-    public System.Windows.Media.ImageSource? Image { get => (System.Windows.Media.ImageSource?)ImageValue; set => ImageValue = value; }
     public System.Windows.Media.ImageSource? LargeImage { get => (System.Windows.Media.ImageSource?)LargeImageValue; set => LargeImageValue = value; }
 }
 
@@ -92,14 +84,10 @@ public partial class RibbonPanel
     {
         TabName = tabName;
         Name = name;
-        Title = name;
     }
 
     internal string TabName { get; }
     public string Name { get; }
-    public string Title { get; set; }
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
 
     /// <summary>Item names are unique within a panel, as Revit requires.</summary>
     public RibbonItem AddItem(RibbonItemData itemData)
