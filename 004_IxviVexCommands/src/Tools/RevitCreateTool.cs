@@ -280,7 +280,11 @@ public static class RevitCreateTool
                 var duct = Duct.Create(doc, systemType.Id, ductType.Id, level.Id, line.GetEndPoint(0), line.GetEndPoint(1));
                 if (round)
                 {
-                    duct.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)?.Set(Ft(diameterMm));
+                    // Only a round type's ducts have a diameter; returning here rolls the duct back.
+                    var diameter = duct.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
+                    if (diameter == null)
+                        return RevitQueryTool.Fail($"Duct type '{ductType.Name}' is not round.", "Give a round duct type, or widthMm and heightMm instead of a diameter.");
+                    diameter.Set(Ft(diameterMm));
                 }
                 else
                 {
