@@ -1,7 +1,7 @@
 // Does Revit's part for the add-in here, where Revit is not: reads the .addin manifest from the add-in's
 // output, loads the application, calls OnStartup and prints the ribbon it built, opens a new project with
 // Level 0's plan active and runs the idle loop until Ctrl+C, then OnShutdown. A manifest command named on the
-// command line (its Name or full class name) is run once the document is open, as External Tools would.
+// command line (its Name, or its class name with or without the namespace) is run once the document is open, as External Tools would.
 using System.Reflection;
 using System.Xml.Linq;
 using Autodesk.Revit.StandIn;
@@ -31,7 +31,7 @@ foreach (var tab in host.RibbonTabs)
     foreach (var panel in host.UIControlledApplication.GetRibbonPanels(tab))
     {
         foreach (var button in panel.GetItems().OfType<PushButton>())
-            Console.WriteLine($"  [{tab}] {panel.Name} / {button.ItemText}  ({button.ClassName}){(button.LargeImage is null ? "" : " with icon")}");
+            Console.WriteLine($"  [{tab}] {panel.Name} / {button.ItemText}  ({button.ClassName})");
     }
 }
 
@@ -41,7 +41,7 @@ host.Start();
 
 foreach (var wanted in args)
 {
-    var command = addIns.FirstOrDefault(a => a.Type == "Command" && (a.Name == wanted || a.ClassName == wanted));
+    var command = addIns.FirstOrDefault(a => a.Type == "Command" && (a.Name == wanted || a.ClassName == wanted || a.ClassName.EndsWith("." + wanted)));
     if (command.ClassName is null or "")
     {
         Console.Error.WriteLine($"No command named '{wanted}' in the manifest.");

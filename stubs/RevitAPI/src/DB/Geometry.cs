@@ -54,6 +54,11 @@ public partial class UV
 
 public partial class Transform
 {
+    public Transform(Transform source)
+    {
+        Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
+    }
+
     private Transform() { }
 
     public static Transform Identity => new();

@@ -59,6 +59,7 @@ public partial class View : Element
     public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
     public XYZ RightDirection { get; internal set; } = XYZ.BasisX;
     public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
+    public XYZ Origin { get; internal set; } = XYZ.Zero;
 
     public Level? GenLevel => Document?.GetElement(LevelIdValue) as Level;
 

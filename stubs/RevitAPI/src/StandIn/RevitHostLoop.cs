@@ -33,6 +33,9 @@ public sealed class RevitHostLoop : IDisposable
     /// <summary>The pause between idle turns when nothing asks for an earlier one.</summary>
     public TimeSpan IdleInterval { get; set; } = TimeSpan.FromMilliseconds(20);
 
+    /// <summary>The ribbon's tabs, Add-Ins first, as Revit shows them.</summary>
+    public IReadOnlyList<string> RibbonTabs { get { lock (Application.Ui.Gate) return Application.Ui.Tabs.ToList(); } }
+
     public long Turns => Interlocked.Read(ref _turns);
     public bool IsRunning => _thread is not null && !_stopping;
     public bool IsHostThread => _thread is not null && Thread.CurrentThread == _thread;
