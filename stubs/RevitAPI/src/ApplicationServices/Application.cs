@@ -100,6 +100,7 @@ namespace Autodesk.Revit.DB
             (BuiltInCategory.OST_FurnitureTags, "Furniture Tags", CategoryType.Annotation),
             (BuiltInCategory.OST_GenericAnnotation, "Generic Annotations", CategoryType.Annotation),
             (BuiltInCategory.OST_GenericModel, "Generic Models", CategoryType.Model),
+            (BuiltInCategory.OST_GenericModelTags, "Generic Model Tags", CategoryType.Annotation),
             (BuiltInCategory.OST_Grids, "Grids", CategoryType.Annotation),
             (BuiltInCategory.OST_Levels, "Levels", CategoryType.Annotation),
             (BuiltInCategory.OST_LightingFixtures, "Lighting Fixtures", CategoryType.Model),

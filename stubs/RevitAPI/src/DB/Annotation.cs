@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
             [BuiltInCategory.OST_ConduitFitting] = BuiltInCategory.OST_ConduitFittingTags,
             [BuiltInCategory.OST_StructuralFraming] = BuiltInCategory.OST_StructuralFramingTags,
             [BuiltInCategory.OST_StructuralColumns] = BuiltInCategory.OST_StructuralColumnTags,
+            [BuiltInCategory.OST_GenericModel] = BuiltInCategory.OST_GenericModelTags,
         };
 
         public TagOrientation TagOrientation { get; set; }

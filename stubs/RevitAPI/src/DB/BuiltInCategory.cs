@@ -54,6 +54,7 @@ public enum BuiltInCategory : long
     OST_MechanicalEquipmentTags = -2005009,
     OST_PlumbingFixtureTags = -2005010,
     OST_WallTags = -2005011,
+    OST_GenericModelTags = -2005013,
     OST_StructuralFramingTags = -2005015,
     OST_StructuralColumnTags = -2005018,
     OST_FloorTags = -2005026,
