@@ -41,8 +41,8 @@ public sealed class TagToolTests
             {
                 BuiltInCategoryValue = BuiltInCategory.OST_GenericModel,
                 TypeIdValue = symbol.Id,
-                LevelIdValue = doc.ActiveView!.GenLevel!.Id,
-                Location = new LocationPoint(new XYZ(20, 20, 0)),
+                LevelIdValue = TestModel.Level(doc, "Level 0").Id,
+                Location = new LocationPoint(new XYZ(TestModel.Mm(6000), TestModel.Mm(6000), 0)),
             }).Id;
         });
 
@@ -88,21 +88,12 @@ public sealed class TagToolTests
     }
 }
 
-/// <summary>Model content for the tag and dimension tests, made with the stand-in's element constructors.</summary>
+/// <summary>Model content and a reading shared by the tag and dimension tests.</summary>
 internal static class AnnotationModel
 {
     /// <summary>Three parallel pipes along X on Level 0, 300 mm apart and 4 m long; call inside a transaction.</summary>
-    public static List<ElementId> ParallelPipes(Document doc)
-    {
-        var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First(l => l.Name == "Level 0");
-        var type = new FilteredElementCollector(doc).OfClass(typeof(PipeType)).First().Id;
-        return new[] { 0.0, 300, 600 }.Select(y => doc.AddElement(new Pipe
-        {
-            Location = new LocationCurve(Line.CreateBound(new XYZ(0, y / 304.8, 0), new XYZ(4000 / 304.8, y / 304.8, 0))),
-            LevelIdValue = level.Id,
-            TypeIdValue = type,
-        }).Id).ToList();
-    }
+    public static List<ElementId> ParallelPipes(Document doc) =>
+        new[] { 0.0, 300, 600 }.Select(y => TestModel.AddCurve(doc, new Pipe(), "Level 0", 0, y, 4000, y).Id).ToList();
 
     /// <summary>The elbow of the tag's first leader, or null when it has none.</summary>
     public static XYZ? GetLeaderElbowOrNull(this IndependentTag tag)
