@@ -42,13 +42,13 @@ public sealed class DimensionToolTests
         // The spacing string crosses the three pipes from their centre lines, ordered along run × view direction
         // (-Y), 500 mm past the outer ones; each length dimension runs from a pipe's start to its end, beside it.
         var spacing = dims.Single(d => d.References.Size == 3);
-        Assert.Equal(pipes.AsEnumerable().Reverse(), spacing.References.Cast<Reference>().Select(r => r.ElementId));
-        Assert.All(spacing.References.Cast<Reference>(), r => Assert.Equal(ReferenceKind.Curve, r.Kind));
+        Assert.Equal(pipes.AsEnumerable().Reverse(), spacing.References.Items.Select(r => r.ElementId));
+        Assert.All(spacing.References.Items, r => Assert.Equal(ReferenceKind.Curve, r.Kind));
         Assert.Equal(Mm(600 + 2 * 500), spacing.Curve.Length, 6);
         Assert.Equal(0, spacing.Curve.GetEndPoint(0).X - spacing.Curve.GetEndPoint(1).X, 6);
         var lengths = dims.Where(d => d.References.Size == 2).ToList();
-        Assert.Equal(pipes, lengths.Select(d => d.References.get_Item(0).ElementId));
-        Assert.All(lengths, d => Assert.Equal((ReferenceKind.EndPoint0, ReferenceKind.EndPoint1), (d.References.get_Item(0).Kind, d.References.get_Item(1).Kind)));
+        Assert.Equal(pipes, lengths.Select(d => d.References.Items[0].ElementId));
+        Assert.All(lengths, d => Assert.Equal(new[] { ReferenceKind.EndPoint0, ReferenceKind.EndPoint1 }, d.References.Items.Select(r => r.Kind)));
         Assert.All(lengths, d => Assert.Equal(Mm(4000), d.Curve.Length, 6));
 
         var removed = Parse(await RevitDimensionTool.RemoveDimensionsAsync(allInView: true));

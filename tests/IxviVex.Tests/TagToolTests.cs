@@ -15,14 +15,14 @@ public sealed class TagToolTests
 
     private static JsonElement Parse(string json) => JsonDocument.Parse(json).RootElement;
 
-    /// <summary>The tags of the active view: what each tags, its type ("Family: Type"), its head and its leader elbow.</summary>
-    private List<(ElementId Host, string Type, XYZ Head, XYZ? Elbow)> Tags() => _revit.OnRevit(app =>
+    /// <summary>The tags of the active view: what each tags, its type ("Family: Type"), its head and whether it has a leader.</summary>
+    private List<(ElementId Host, string Type, XYZ Head, bool Leader)> Tags() => _revit.OnRevit(app =>
         new FilteredElementCollector(app.ActiveUIDocument!.Document, app.ActiveUIDocument.ActiveView!.Id)
             .OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
             .Select(t => (t.GetTaggedLocalElementIds().Single(),
                 ((FamilySymbol)t.Document.GetElement(t.GetTypeId())!).FamilyName + ": " + t.Document.GetElement(t.GetTypeId())!.Name,
                 t.TagHeadPosition,
-                t.HasLeader ? t.GetLeaderElbowOrNull() : null))
+                t.HasLeader))
             .ToList());
 
     [Fact]
@@ -46,20 +46,21 @@ public sealed class TagToolTests
             }).Id;
         });
 
-        var tagged = Parse(await RevitTagTool.TagElementAsync(category: "all", tagTypeName: "elevation"));
+        var tagged = Parse(await RevitTagTool.TagElementAsync(category: "all", tagTypeName: "elevation", addLeader: false));
         Assert.Equal(4, tagged.GetProperty("tagsAdded").GetInt32());
         Assert.Equal(3, tagged.GetProperty("breakdown").GetProperty("Pipes").GetInt32());
         var tags = Tags();
         Assert.Equal(pipes.Append(box), tags.Select(t => t.Host));
         Assert.Equal(Enumerable.Repeat("M_Pipe Elevation Tag: Elevation", 3).Append("M_Generic Model Tag: Standard"), tags.Select(t => t.Type));
+        Assert.DoesNotContain(tags, t => t.Leader);
 
         // The pipe tags' heads start stacked 1 ft above the pipes' midpoints; resolving spreads them along the
-        // run, each with an elbow halfway along its leader.
+        // run, each given a leader back to its pipe.
         var resolved = Parse(await RevitTagTool.ResolveTagClashesAsync(tagCategory: "pipe"));
         Assert.Equal(3, resolved.GetProperty("count").GetInt32());
         var heads = Tags().Take(3).OrderBy(t => t.Head.X).ToList();
         Assert.All(heads.Zip(heads.Skip(1)), p => Assert.True(p.Second.Head.X - p.First.Head.X > 350 / 304.8));
-        Assert.All(heads, t => Assert.NotNull(t.Elbow));
+        Assert.Equal(new[] { true, true, true, false }, Tags().Select(t => t.Leader));
 
         var removed = Parse(await RevitTagTool.RemoveTagAsync(elementId: pipes[1].Value));
         Assert.Equal(1, removed.GetProperty("tagsRemoved").GetInt32());
@@ -88,17 +89,10 @@ public sealed class TagToolTests
     }
 }
 
-/// <summary>Model content and a reading shared by the tag and dimension tests.</summary>
+/// <summary>Model content shared by the tag and dimension tests.</summary>
 internal static class AnnotationModel
 {
     /// <summary>Three parallel pipes along X on Level 0, 300 mm apart and 4 m long; call inside a transaction.</summary>
     public static List<ElementId> ParallelPipes(Document doc) =>
         new[] { 0.0, 300, 600 }.Select(y => TestModel.AddCurve(doc, new Pipe(), "Level 0", 0, y, 4000, y).Id).ToList();
-
-    /// <summary>The elbow of the tag's first leader, or null when it has none.</summary>
-    public static XYZ? GetLeaderElbowOrNull(this IndependentTag tag)
-    {
-        try { return tag.GetLeaderElbow(tag.GetTaggedReferences()[0]); }
-        catch (Autodesk.Revit.Exceptions.InvalidOperationException) { return null; }
-    }
 }
