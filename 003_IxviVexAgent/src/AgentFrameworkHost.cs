@@ -369,7 +369,7 @@ public static class AgentFrameworkHost
             {
                 "openai" => new CachedAgent
                 {
-                    Agent = CreateOpenAiAgent(apiKey, modelId, AgentInstructions, tools)
+                    Agent = CreateOpenAiAgent(apiKey, endpoint, modelId, AgentInstructions, tools)
                 },
                 "claude" => new CachedAgent
                 {
@@ -377,7 +377,7 @@ public static class AgentFrameworkHost
                 },
                 "gemini" => new CachedAgent
                 {
-                    Agent = CreateGeminiAgent(apiKey, modelId, AgentInstructions, tools)
+                    Agent = CreateGeminiAgent(apiKey, endpoint, modelId, AgentInstructions, tools)
                 },
                 "ollama" => CreateOllamaAgent(endpoint, modelId, AgentInstructions, tools),
                 _ => throw new NotSupportedException($"Agent tool calling is not configured for provider '{provider}'.")
@@ -542,11 +542,14 @@ public static class AgentFrameworkHost
 
     private static AIAgent CreateOpenAiAgent(
         string apiKey,
+        string endpoint,
         string modelId,
         string instructions,
         IList<AITool> tools)
     {
-        var client = new OpenAIClient(apiKey);
+        // The saved endpoint is the root that AIProviderClient extends with "v1/..."; the SDK takes
+        // the versioned base.
+        var client = new OpenAIClient(new ApiKeyCredential(apiKey), new OpenAIClientOptions { Endpoint = new Uri(endpoint.TrimEnd('/') + "/v1") });
         return client.GetChatClient(modelId).AsAIAgent(
             instructions: instructions,
             name: "MiverelRevitAssistant",
@@ -555,6 +558,7 @@ public static class AgentFrameworkHost
 
     private static AIAgent CreateGeminiAgent(
         string apiKey,
+        string endpoint,
         string modelId,
         string instructions,
         IList<AITool> tools)
@@ -563,7 +567,7 @@ public static class AgentFrameworkHost
         var googleModel = modelId.StartsWith("models/", StringComparison.OrdinalIgnoreCase)
             ? modelId["models/".Length..]
             : modelId;
-        var client = new Google.GenAI.Client(vertexAI: false, apiKey: apiKey);
+        var client = new Google.GenAI.Client(vertexAI: false, apiKey: apiKey, httpOptions: new Google.GenAI.Types.HttpOptions { BaseUrl = endpoint });
         // Only Gemini is wrapped in the retry client. For other cloud providers, rate-limit text
         // is handled only by the 429 check in RunAsync.
         return new RateLimitRetryChatClient(client.AsIChatClient(googleModel))
