@@ -12,8 +12,7 @@ using Xunit;
 namespace IxviVex.Tests;
 
 /// <summary>AIProviderClient's model list, connection test and chat in each provider's wire format.</summary>
-[Collection(StandInCollection.Name)]
-public sealed class ProviderTests(StandIn standIn)
+public sealed class ProviderTests(StandIn standIn) : IClassFixture<StandIn>
 {
     [Theory]
     [InlineData(AIProvider.OpenAI, "gpt-4o", "gpt-4o gpt-4o-mini")]
@@ -65,15 +64,9 @@ public sealed class ProviderTests(StandIn standIn)
         Assert.Throws<ArgumentException>(() => new AIProviderClient(provider, StandIn.Key, endpoint));
 }
 
-[CollectionDefinition(Name)]
-public sealed class StandInCollection : ICollectionFixture<StandIn>
-{
-    public const string Name = "AIProviderStandIn";
-}
-
 /// <summary>
-/// Runs stubs/AIProviderStandIn (built with the tests) on free loopback ports for the tests that
-/// talk to a provider, and points each provider's saved settings at it.
+/// Runs stubs/AIProviderStandIn (built with the tests) on free loopback ports for a test class that
+/// talks to the providers, and points each provider's saved settings at it.
 /// </summary>
 public sealed class StandIn : IDisposable
 {
@@ -124,11 +117,17 @@ public sealed class StandIn : IDisposable
         if (provider != AIProvider.Ollama) AISettingsStore.SaveApiKey(provider, Key);
     }
 
-    public List<string> TakeLog()
+    /// <summary>Takes the request lines logged since the last call, waiting a while for at least the count given.</summary>
+    public List<string> TakeLog(int atLeast = 0)
     {
         var lines = new List<string>();
-        while (_log.TryDequeue(out string? line)) lines.Add(line);
-        return lines;
+        DateTime deadline = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            while (_log.TryDequeue(out string? line)) lines.Add(line);
+            if (lines.Count >= atLeast || DateTime.UtcNow > deadline) return lines;
+            Thread.Sleep(20);
+        }
     }
 
     public void Dispose()
