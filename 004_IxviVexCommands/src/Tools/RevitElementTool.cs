@@ -547,10 +547,23 @@ public static class RevitElementTool
             RevitQueryTool.SuppressWarnings(tx);
             tx.Start();
 
-            if (op == "move")
-                ElementTransformUtils.MoveElements(doc, ids, offset);
-            else if (op == "copy")
-                newIds.AddRange(ElementTransformUtils.CopyElements(doc, ids, offset).Select(id => id.Value));
+            if (op != "rotate")
+            {
+                // Move and copy take the whole set at once, so one refused element (pinned, say)
+                // leaves all of them where they were.
+                try
+                {
+                    if (op == "move")
+                        ElementTransformUtils.MoveElements(doc, ids, offset);
+                    else
+                        newIds.AddRange(ElementTransformUtils.CopyElements(doc, ids, offset).Select(id => id.Value));
+                }
+                catch (Exception ex)
+                {
+                    tx.RollBack();
+                    return RevitQueryTool.Fail($"Revit could not {op} the element(s): {ex.Message}");
+                }
+            }
             else
             {
                 double radians = angleDegrees * Math.PI / 180.0;
@@ -646,8 +659,16 @@ public static class RevitElementTool
                 var element = doc.GetElement(id);
                 if (ogs != null)
                 {
-                    view.SetElementOverrides(id, ogs);
-                    coloured++;
+                    // Elements without graphics in a view (types, say) are refused by Revit.
+                    try
+                    {
+                        view.SetElementOverrides(id, ogs);
+                        coloured++;
+                    }
+                    catch (Exception ex)
+                    {
+                        errors.Add($"{id.Value}: {ex.Message}");
+                    }
                 }
                 if (material != null)
                 {
@@ -765,8 +786,8 @@ public static class RevitElementTool
         // Callers may already be inside a transaction; a type can only be made inside one.
         using var tx = doc.IsModifiable ? null : new Transaction(doc, "AI: Create Family Type");
         tx?.Start();
+        // NewType also makes the new type the current one.
         var type = fm.NewType("Default");
-        fm.CurrentType = type;
         tx?.Commit();
         return type;
     }
