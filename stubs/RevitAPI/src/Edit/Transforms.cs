@@ -36,6 +36,11 @@ public static partial class ElementTransformUtils
     }
 }
 
+public partial class XYZ
+{
+    public bool IsZeroLength() => GetLength() < 1e-9;
+}
+
 public partial class Transform
 {
     /// <summary>A rotation by the angle (radians, right-handed) about the axis through the point.</summary>
@@ -70,17 +75,15 @@ public partial class Element
     }
 
     private static readonly FieldInfo ParametersField = typeof(Element).GetField("_parameters", BindingFlags.NonPublic | BindingFlags.Instance)!;
-    private static readonly FieldInfo UniqueIdField = typeof(Element).GetField("<UniqueId>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     /// <summary>
-    /// A field-by-field copy with its own parameters, unique id and moved location, not yet in the document.
+    /// A field-by-field copy with its own parameters and moved location, not yet in the document.
     /// Parameters that read their element through a getter (a wall's Length) still read the original.
     /// </summary>
     internal Element CopyTransformed(Transform transform)
     {
         var copy = (Element)MemberwiseClone();
         ParametersField.SetValue(copy, _parameters.Select(p => p.CopyFor(copy)).ToList());
-        UniqueIdField.SetValue(copy, Guid.NewGuid().ToString());
         copy.Id = ElementId.InvalidElementId;
         copy.Location = Location switch
         {
