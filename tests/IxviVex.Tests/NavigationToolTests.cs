@@ -37,6 +37,7 @@ public sealed class NavigationToolTests
         Assert.Equal("Level 1", Assert.Single(sheet.GetProperty("view_names").EnumerateArray()).GetString());
         Assert.Equal(new[] { "Level 0", "Level 1", "{3D}" },
             both.GetProperty("views").EnumerateArray().Select(v => v.GetProperty("view_name").GetString()));
+        Assert.All(both.GetProperty("views").EnumerateArray(), v => Assert.Equal("Architectural", v.GetProperty("discipline").GetString()));
 
         // The filter is normalized, so "a-101" finds A101; a sheets-only listing has no views.
         var filtered = Parse(await RevitNavigationTool.GetSheetsAndViewsAsync("sheets", "a-101"));

@@ -105,7 +105,7 @@ public static class RevitNavigationTool
                     id = v.Id.Value,
                     view_type = v.ViewType.ToString(),
                     view_name = v.Name,
-                    discipline = v.get_Parameter(BuiltInParameter.VIEW_DISCIPLINE)?.AsString()
+                    discipline = v.get_Parameter(BuiltInParameter.VIEW_DISCIPLINE)?.AsValueString()
                 }).ToList();
 
                 result["views"] = viewList;

@@ -31,7 +31,7 @@ public partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
 public partial class Element : IDisposable
 {
     private string? _name;
-    private readonly List<Parameter> _parameters = new();
+    private List<Parameter> _parameters = new();
 
     internal Element() { }
 

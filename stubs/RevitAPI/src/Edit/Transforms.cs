@@ -1,6 +1,5 @@
 // Part of the Revit API stand-in (RevitAPI.dll): moving, rotating and copying elements by their locations, as
 // ElementTransformUtils does; hosted elements (a wall's doors) move and turn with their host.
-using System.Reflection;
 
 namespace Autodesk.Revit.DB;
 
@@ -74,8 +73,6 @@ public partial class Element
         }
     }
 
-    private static readonly FieldInfo ParametersField = typeof(Element).GetField("_parameters", BindingFlags.NonPublic | BindingFlags.Instance)!;
-
     /// <summary>
     /// A field-by-field copy with its own parameters and moved location, not yet in the document.
     /// Parameters that read their element through a getter (a wall's Length) still read the original.
@@ -83,7 +80,7 @@ public partial class Element
     internal Element CopyTransformed(Transform transform)
     {
         var copy = (Element)MemberwiseClone();
-        ParametersField.SetValue(copy, _parameters.Select(p => p.CopyFor(copy)).ToList());
+        copy._parameters = _parameters.Select(p => p.CopyFor(copy)).ToList();
         copy.Id = ElementId.InvalidElementId;
         copy.Location = Location switch
         {
