@@ -210,23 +210,15 @@ public sealed class ElementToolTests
     public async Task SetElementColorOrMaterial_OverridesInTheViewAndSetsTheTypesMaterial()
     {
         var m = NewModel();
-        var oak = _revit.Change(doc =>
-        {
-            var material = doc.AddElement(new Material());
-            material.Name = "Oak Flooring";
-            var doorType = Get(doc, m.DoorType)!;
-            doorType.AddParameter(new Parameter(doorType, "Door Material", BuiltInParameter.INVALID, StorageType.ElementId,
-                SpecTypeId.Reference.Material, ElementId.InvalidElementId));
-            return material.Id.Value;
-        });
+        var concrete = OnDoc(doc => new FilteredElementCollector(doc).OfClass(typeof(Material)).First(e => e.Name == "Concrete").Id.Value);
 
-        var result = Parse(await RevitElementTool.SetElementColorOrMaterialAsync($"{m.Wall},{m.Doors[0]}", "#FF8800", "oak"));
+        var result = Parse(await RevitElementTool.SetElementColorOrMaterialAsync($"{m.Wall},{m.Doors[0]}", "#FF8800", "concrete"));
 
         Assert.Equal((2, 1), (result.GetProperty("colored").GetInt32(), result.GetProperty("materialSet").GetInt32()));
         Assert.Contains($"{m.Wall}: no writable material parameter", result.GetProperty("errors").EnumerateArray().Select(e => e.GetString()));
         var colour = _revit.OnRevit(app => app.ActiveUIDocument!.ActiveView!.GetElementOverrides(new ElementId(m.Wall)).ProjectionLineColor!);
         Assert.Equal((255, 136, 0), (colour.Red, colour.Green, colour.Blue));
-        Assert.Equal(oak, OnDoc(doc => Get(doc, m.DoorType)!.LookupParameter("Door Material")!.AsElementId().Value));
+        Assert.Equal(concrete, OnDoc(doc => Get(doc, m.DoorType)!.LookupParameter("Door Material")!.AsElementId().Value));
     }
 
     [Fact]

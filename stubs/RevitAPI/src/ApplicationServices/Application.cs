@@ -184,6 +184,7 @@ namespace Autodesk.Revit.DB
             Type(doc, new Autodesk.Revit.DB.Plumbing.PipeType(), "Default");
             Type(doc, new Autodesk.Revit.DB.Plumbing.PipingSystemType(), "Domestic Cold Water");
             Type(doc, new Autodesk.Revit.DB.Mechanical.DuctType(), "Default");
+            Type(doc, new Autodesk.Revit.DB.Mechanical.DuctType { FamilyNameValue = "Round Duct" }, "Taps");
             Type(doc, new Autodesk.Revit.DB.Mechanical.MechanicalSystemType(), "Supply Air");
             Type(doc, new Autodesk.Revit.DB.Electrical.CableTrayType(), "Default");
             Type(doc, new Autodesk.Revit.DB.Electrical.ConduitType(), "Default");
@@ -191,6 +192,9 @@ namespace Autodesk.Revit.DB
             var door = LoadFamily(doc, "M_Single-Flush", BuiltInCategory.OST_Doors, "0915 x 2134mm");
             door.AddParameter(Parameter.Length(door, "Width", BuiltInParameter.FAMILY_WIDTH_PARAM, Mm(915)));
             door.AddParameter(Parameter.Length(door, "Height", BuiltInParameter.FAMILY_HEIGHT_PARAM, Mm(2134)));
+            door.AddParameter(new Parameter(door, "Door Material", BuiltInParameter.INVALID, StorageType.ElementId,
+                SpecTypeId.Reference.Material, ElementId.InvalidElementId));
+            foreach (var material in new[] { "Concrete", "Glass" }) doc.AddElement(new Material()).Name = material;
 
             LoadFamily(doc, "M_Wall Tag", BuiltInCategory.OST_WallTags, "Standard");
             LoadFamily(doc, "M_Door Tag", BuiltInCategory.OST_DoorTags, "Standard");
