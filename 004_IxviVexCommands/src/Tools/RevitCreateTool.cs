@@ -207,16 +207,7 @@ public static class RevitCreateTool
                 pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.Set(Ft(diameterMm));
                 tx.Commit();
 
-                return RevitQueryTool.Json(new
-                {
-                    success = true,
-                    elementIds = new[] { pipe.Id.Value },
-                    type = pipeType.Name,
-                    system = systemType.Name,
-                    level = level.Name,
-                    length_mm = Math.Round(RevitQueryTool.MmFromInternal(line.Length), 0),
-                    message = $"Created a {Math.Round(RevitQueryTool.MmFromInternal(line.Length), 0)} mm pipe, Ø{diameterMm} mm, '{pipeType.Name}' / '{systemType.Name}', {offsetMm} mm above '{level.Name}'."
-                });
+                return RunCreated("pipe", pipe, $"Ø{diameterMm} mm", pipeType, systemType, level, line, offsetMm);
             }
             catch (Exception ex)
             {
@@ -294,16 +285,7 @@ public static class RevitCreateTool
                 tx.Commit();
 
                 string size = round ? $"Ø{diameterMm} mm" : $"{widthMm}x{heightMm} mm";
-                return RevitQueryTool.Json(new
-                {
-                    success = true,
-                    elementIds = new[] { duct.Id.Value },
-                    type = ductType.Name,
-                    system = systemType.Name,
-                    level = level.Name,
-                    length_mm = Math.Round(RevitQueryTool.MmFromInternal(line.Length), 0),
-                    message = $"Created a {Math.Round(RevitQueryTool.MmFromInternal(line.Length), 0)} mm duct, {size}, '{ductType.Name}' / '{systemType.Name}', {offsetMm} mm above '{level.Name}'."
-                });
+                return RunCreated("duct", duct, size, ductType, systemType, level, line, offsetMm);
             }
             catch (Exception ex)
             {
@@ -737,6 +719,22 @@ public static class RevitCreateTool
             ?? types.FirstOrDefault(t => $"{t.FamilyName}: {t.Name}".Equals(key, StringComparison.OrdinalIgnoreCase))
             ?? types.FirstOrDefault(t => t.Name.Contains(key, StringComparison.OrdinalIgnoreCase)
                 || (t.FamilyName?.Contains(key, StringComparison.OrdinalIgnoreCase) ?? false));
+    }
+
+    /// <summary>The answer for a new pipe or duct run.</summary>
+    private static string RunCreated(string kind, Element run, string size, ElementType type, ElementType systemType, Level level, Line line, double offsetMm)
+    {
+        var lengthMm = Math.Round(RevitQueryTool.MmFromInternal(line.Length), 0);
+        return RevitQueryTool.Json(new
+        {
+            success = true,
+            elementIds = new[] { run.Id.Value },
+            type = type.Name,
+            system = systemType.Name,
+            level = level.Name,
+            length_mm = lengthMm,
+            message = $"Created a {lengthMm} mm {kind}, {size}, '{type.Name}' / '{systemType.Name}', {offsetMm} mm above '{level.Name}'."
+        });
     }
 
     /// <summary>
