@@ -361,11 +361,12 @@ public static class AgentFrameworkHost
 
         var cacheKey = BuildAgentCacheKey(provider, apiKey, endpoint, modelId, conversationId, tools);
 
-        // GetOrAdd can run the factory more than once under a race. A losing Ollama entry's
-        // HttpClient is then never stored, so it is never disposed.
+        // GetOrAdd can run the factory more than once under a race. A losing Ollama entry is then
+        // never stored, so its HttpClient is disposed below.
+        CachedAgent? created = null;
         var cached = _agentCache.GetOrAdd(cacheKey, _ =>
         {
-            return provider.Trim().ToLowerInvariant() switch
+            return created = provider.Trim().ToLowerInvariant() switch
             {
                 "openai" => new CachedAgent
                 {
@@ -383,6 +384,10 @@ public static class AgentFrameworkHost
                 _ => throw new NotSupportedException($"Agent tool calling is not configured for provider '{provider}'.")
             };
         });
+        if (created is not null && !ReferenceEquals(created, cached))
+        {
+            created.OwnedHttpClient?.Dispose();
+        }
         // The timestamp is updated before eviction runs, so the entry just used is the newest and
         // is not evicted by this call. A concurrent request can still evict it, but the local
         // reference keeps working for this turn.

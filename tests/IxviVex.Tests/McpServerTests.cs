@@ -68,10 +68,23 @@ public sealed class McpServerTests : IDisposable
         var openApi = JsonDocument.Parse(await _http.GetStringAsync("openapi.json")).RootElement;
         Assert.True(openApi.GetProperty("paths").TryGetProperty("/api/tools/QueryElements", out _));
 
+        // A page of another site is refused before the tool runs: the levels stay two.
+        using var crossSite = new HttpRequestMessage(HttpMethod.Post, "api/tools/CreateLevel") { Content = new StringContent("""{"elevationMm":9000}""") };
+        crossSite.Headers.Add("Origin", "http://example.com");
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(crossSite)).StatusCode);
+
         var levels = await PostAsync("api/tools/QueryElements", """{"category":"Levels"}""");
         Assert.Equal(2, levels.GetProperty("count").GetInt32());
 
         var unknown = await PostAsync("api/tools/NoSuchTool", "{}");
         Assert.Equal("Unknown tool 'NoSuchTool'.", unknown.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void Start_OnAPortInUse_Throws()
+    {
+        var second = new RevitMcpServer();
+        Assert.ThrowsAny<Exception>(() => second.Start(_server.Port));
+        Assert.False(second.IsRunning);
     }
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 using System.Text.Json;
 using Autodesk.Revit.UI;
@@ -48,5 +49,16 @@ public sealed class ThemeToolTests
 
         Assert.Equal(Result.Succeeded, _revit.Host.RunCommand(new SetCanvasThemeCommand(), out _));
         Assert.Equal((UITheme.Dark, UITheme.Dark), (Themes().Ui, Themes().Canvas));
+    }
+
+    [Fact]
+    public void ThemeWordsInARequestForElements_DoNotLimitTheChatToTheThemeTools()
+    {
+        var catalog = typeof(CanvasThemeTool).Assembly.GetType("IxviVex.Commands.Tools.RevitToolCatalog", throwOnError: true)!;
+        MethodInfo[] ToolsFor(string prompt) => (MethodInfo[])catalog.GetMethod("GetToolsForPrompt")!.Invoke(null, [prompt, null])!;
+
+        Assert.All(ToolsFor("switch revit to dark"), tool => Assert.Equal(typeof(CanvasThemeTool), tool.DeclaringType));
+        Assert.Contains(ToolsFor("change the ceiling lights"), tool => tool.Name == nameof(RevitElementTool.SetElementParametersAsync));
+        Assert.Contains(ToolsFor("set the lighting fixtures to type B"), tool => tool.Name == nameof(RevitElementTool.ChangeElementTypeAsync));
     }
 }

@@ -26,7 +26,7 @@ public sealed class RevitMcpServer
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: true) }
     };
     private readonly Dictionary<string, (MethodInfo Method, JsonObject Schema)> _tools = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentDictionary<StreamWriter, byte> _sseWriters = new();
+    private readonly ConcurrentDictionary<StreamWriter, SemaphoreSlim> _sseWriters = new();
     private HttpListener? _listener;
     private TcpListener? _tcpListener;
     private CancellationTokenSource? _cts;
@@ -71,7 +71,12 @@ public sealed class RevitMcpServer
                 _tcpListener.Start();
                 _ = Task.Run(() => TcpListenLoopAsync(_cts.Token));
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // Nothing listens: the caller is told, and a later Start can try again.
+                _tcpListener = null;
+                throw;
+            }
         }
     }
 
@@ -222,6 +227,14 @@ public sealed class RevitMcpServer
         var req = ctx.Request;
         var res = ctx.Response;
 
+        // A browser names the page that sends a request; only pages on this PC may call the tools.
+        if (!IsLocalOrigin(req.Headers["Origin"]))
+        {
+            res.StatusCode = 403;
+            res.Close();
+            return;
+        }
+
         if (req.HttpMethod == "OPTIONS")
         {
             res.StatusCode = 204;
@@ -241,17 +254,18 @@ public sealed class RevitMcpServer
                 res.Headers.Add("Connection", "keep-alive");
 
                 var writer = new StreamWriter(res.OutputStream, Encoding.UTF8) { AutoFlush = true };
-                _sseWriters.TryAdd(writer, 0);
+                var gate = new SemaphoreSlim(1, 1);
+                _sseWriters.TryAdd(writer, gate);
                 try
                 {
                     if (path != "/mcp")
                     {
-                        await writer.WriteAsync($"event: endpoint\ndata: http://127.0.0.1:{Port}/message\n\n");
+                        await WriteSseAsync(writer, gate, $"event: endpoint\ndata: http://127.0.0.1:{Port}/message\n\n", ct);
                     }
                     while (!ct.IsCancellationRequested)
                     {
                         await Task.Delay(15000, ct);
-                        await writer.WriteAsync(": ping\n\n");
+                        await WriteSseAsync(writer, gate, ": ping\n\n", ct);
                     }
                 }
                 catch { }
@@ -292,7 +306,8 @@ public sealed class RevitMcpServer
                 var toolName = path["/api/tools/".Length..];
                 using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
                 var body = await reader.ReadToEndAsync(ct);
-                var args = string.IsNullOrWhiteSpace(body) ? JsonDocument.Parse("{}").RootElement : JsonDocument.Parse(body).RootElement;
+                using var argsDoc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+                var args = argsDoc.RootElement;
                 var resultJson = await ExecuteToolAsync(toolName, args, ct);
                 await SendJsonAsync(res, resultJson);
                 return;
@@ -508,12 +523,12 @@ public sealed class RevitMcpServer
         _ = Task.Run(async () =>
         {
             var staleWriters = new List<StreamWriter>();
-            foreach (var writer in _sseWriters.Keys)
+            foreach (var (writer, gate) in _sseWriters)
             {
                 try
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                    await writer.WriteAsync($"event: message\ndata: {jsonRpc}\n\n").WaitAsync(cts.Token);
+                    await WriteSseAsync(writer, gate, $"event: message\ndata: {jsonRpc}\n\n", cts.Token);
                 }
                 catch
                 {
@@ -528,6 +543,17 @@ public sealed class RevitMcpServer
             }
         });
     }
+
+    // A writer takes one write at a time: the ping loop and overlapping broadcasts share it.
+    private static async Task WriteSseAsync(StreamWriter writer, SemaphoreSlim gate, string text, CancellationToken ct)
+    {
+        await gate.WaitAsync(ct);
+        try { await writer.WriteAsync(text).WaitAsync(ct); }
+        finally { gate.Release(); }
+    }
+
+    private static bool IsLocalOrigin(string? origin) =>
+        origin == null || (Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.IsLoopback);
 
     private static async Task SendJsonAsync(HttpListenerResponse res, string json)
     {
@@ -574,7 +600,8 @@ public sealed class RevitMcpServer
         {
             var prms = root.GetProperty("params");
             var toolName = prms.GetProperty("name").GetString() ?? "";
-            var arguments = prms.TryGetProperty("arguments", out var argsElem) ? argsElem : JsonDocument.Parse("{}").RootElement;
+            using var emptyArguments = JsonDocument.Parse("{}");
+            var arguments = prms.TryGetProperty("arguments", out var argsElem) ? argsElem : emptyArguments.RootElement;
 
             var resultJson = await ExecuteToolAsync(toolName, arguments, ct);
 
@@ -643,11 +670,20 @@ public sealed class RevitMcpServer
 
                 // Read headers to get Content-Length
                 int contentLength = 0;
+                string? origin = null;
                 string? headerLine;
                 while (!string.IsNullOrEmpty(headerLine = await reader.ReadLineAsync(ct)))
                 {
                     if (headerLine.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                         int.TryParse(headerLine["Content-Length:".Length..].Trim(), out contentLength);
+                    if (headerLine.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))
+                        origin = headerLine["Origin:".Length..].Trim();
+                }
+
+                if (!IsLocalOrigin(origin))
+                {
+                    await writer.WriteAsync("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n\r\n");
+                    return;
                 }
 
                 // ── OPTIONS (CORS preflight) ───────────────────────────────
@@ -665,13 +701,14 @@ public sealed class RevitMcpServer
                     {
                         await writer.WriteAsync($"event: endpoint\ndata: http://127.0.0.1:{Port}/message\n\n");
                     }
-                    _sseWriters.TryAdd(writer, 0);
+                    var gate = new SemaphoreSlim(1, 1);
+                    _sseWriters.TryAdd(writer, gate);
                     try
                     {
                         while (!ct.IsCancellationRequested && client.Connected)
                         {
                             await Task.Delay(15000, ct);
-                            await writer.WriteAsync(": ping\n\n");
+                            await WriteSseAsync(writer, gate, ": ping\n\n", ct);
                         }
                     }
                     catch { }
@@ -722,7 +759,8 @@ public sealed class RevitMcpServer
                 if (httpMethod == "POST" && path.StartsWith("/api/tools/"))
                 {
                     var toolName = path["/api/tools/".Length..];
-                    var args = string.IsNullOrWhiteSpace(body) ? JsonDocument.Parse("{}").RootElement : JsonDocument.Parse(body).RootElement;
+                    using var argsDoc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+                var args = argsDoc.RootElement;
                     var resultJson = await ExecuteToolAsync(toolName, args, ct);
                     var tBytes = Encoding.UTF8.GetBytes(resultJson);
                     await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {tBytes.Length}\r\n\r\n{resultJson}");

@@ -339,8 +339,20 @@ public static class CanvasThemeTool
 
             RevitToolDispatcher.WakeRevitMessagePump();
 
-            // Taken from the computed new theme, not read back from UIThemeManager.
+            // Taken from the computed new theme; ok is decided by reading both themes back, as the
+            // other tools do.
             string appliedTheme = isCurrentlyLight ? "dark" : "light";
+
+            if (!UIThemeManager.CurrentTheme.Equals(newTheme) || !UIThemeManager.CurrentCanvasTheme.Equals(newTheme))
+            {
+                return RevitQueryTool.Json(new
+                {
+                    ok = false,
+                    requested_theme = appliedTheme,
+                    reason = reason ?? "Theme did not fully change.",
+                    message = $"Revit theme could not be toggled to {appliedTheme} mode."
+                }, indented: false);
+            }
 
             return RevitQueryTool.Json(new
             {

@@ -229,7 +229,7 @@ public static class RevitQueryTool
 
                 var types = fm.Types.Cast<FamilyType>()
                     .Where(ft => filter == null || ft.Name.Contains(filter, System.StringComparison.OrdinalIgnoreCase))
-                    .Select(ft => new { name = ft.Name, isCurrent = ft == fm.CurrentType })
+                    .Select(ft => new { name = ft.Name, isCurrent = ft.Name == fm.CurrentType?.Name })
                     .ToList();
 
                 var parameters = new Dictionary<string, string>();

@@ -45,7 +45,7 @@ namespace IxviVex.Commands.Tools
             if ((ContainsAny(text, "theme", "dark mode", "light mode", "canvas", "background", "chrome")
                 || (ContainsAny(text, "dark", "light")
                     && ContainsAny(text, "revit", "ui", "mode", "switch", "change", "chaneg", "set")))
-                && !ContainsAny(text, "wall", "pipe", "duct", "door", "window", "slab", "floor", "family", "tag", "parameter"))
+                && !ContainsAny(text, "wall", "pipe", "duct", "door", "window", "slab", "floor", "family", "tag", "parameter", "ceiling", "lighting", "fixture"))
             {
                 foreach (MethodInfo method in all.Where(m => m.DeclaringType == typeof(CanvasThemeTool)))
                     selected.Add(method);

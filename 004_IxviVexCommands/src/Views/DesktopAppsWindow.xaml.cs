@@ -134,8 +134,11 @@ public partial class DesktopAppsWindow : Window
                     // a hung instance cannot block the launch for long.
                     foreach (var process in System.Diagnostics.Process.GetProcessesByName("Claude"))
                     {
-                        process.Kill();
-                        process.WaitForExit(2000);
+                        using (process)
+                        {
+                            process.Kill();
+                            process.WaitForExit(2000);
+                        }
                     }
                 }
                 catch
@@ -152,7 +155,7 @@ public partial class DesktopAppsWindow : Window
             // to show the message.
             Close();
         }
-        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
             StatusText.Text = $"Could not open {selected.Name}. It may have moved; remove it and add it again.";
         }
@@ -171,8 +174,16 @@ public partial class DesktopAppsWindow : Window
     {
         var settings = AISettingsStore.Load();
         AutoDetectAndSave(settings);
-        // Refresh MCP integrations so native MCP apps pick up the current server configuration.
-        McpClientRegistryService.ConfigureAllAsync(Server.RevitMcpServer.Instance.Port);
+        // Refresh MCP integrations so native MCP apps pick up the current server configuration; a
+        // failure is shown after the detect result, as the other buttons show theirs.
+        try
+        {
+            McpClientRegistryService.ConfigureAll(Server.RevitMcpServer.Instance.Port);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text += " The MCP client configuration could not be updated: " + ex.Message;
+        }
     }
 
     private void AutoDetectAndSave(AIConnectionSettings settings)
