@@ -49,10 +49,14 @@ public sealed class NavigationToolTests
     public async Task OpenViewOrSheet_ActivatesBySheetNumberOrId_AndFailsOnUnknownNames()
     {
         _revit.NewProject();
+        _revit.Change(doc => Sheet(doc, "A101").Name = "Level 1 Plan");
 
         var sheet = Parse(await RevitNavigationTool.OpenViewOrSheetAsync("A101"));
         Assert.True(sheet.GetProperty("success").GetBoolean());
         Assert.Equal(ViewType.DrawingSheet, ActiveView().ViewType);
+        // An exact view name beats a sheet whose name only contains it.
+        await RevitNavigationTool.OpenViewOrSheetAsync("Level 1");
+        Assert.Equal(ViewType.FloorPlan, ActiveView().ViewType);
 
         var threeDId = _revit.OnRevit(app => View(app.ActiveUIDocument!.Document, "{3D}").Id.Value);
         await RevitNavigationTool.OpenViewOrSheetAsync(elementId: threeDId);
@@ -71,6 +75,10 @@ public sealed class NavigationToolTests
         var result = Parse(await RevitNavigationTool.SetViewDisciplineAsync("hvac"));
 
         Assert.Equal("Mechanical", result.GetProperty("discipline").GetString());
+        Assert.Equal(ViewDiscipline.Mechanical, ActiveView().Discipline);
+
+        var unknown = Parse(await RevitNavigationTool.SetViewDisciplineAsync("Mechanicle"));
+        Assert.False(unknown.GetProperty("ok").GetBoolean());
         Assert.Equal(ViewDiscipline.Mechanical, ActiveView().Discipline);
     }
 
@@ -93,6 +101,8 @@ public sealed class NavigationToolTests
         Assert.True(Visible().Contains(wall) && !Visible().Contains(a) && !Visible().Contains(b));
         await RevitNavigationTool.SetViewVisibilityAsync("Show", "Pipes");
         Assert.True(Visible().IsSupersetOf(new[] { a, b, wall }));
+        var unknown = Parse(await RevitNavigationTool.SetViewVisibilityAsync("Hide", "Spaceships"));
+        Assert.Equal("Unknown category 'Spaceships' skipped", unknown.GetProperty("message").GetString());
 
         await RevitNavigationTool.SetViewVisibilityAsync("Hide", elementIds: new[] { a.Value });
         Assert.DoesNotContain(a, Visible());
@@ -136,6 +146,6 @@ public sealed class NavigationToolTests
         _revit.Change(doc => ViewSheet.Create(doc, ElementId.InvalidElementId));
         var refused = Parse(await RevitNavigationTool.PlaceViewOnSheetAsync("A102", "Level 1"));
         Assert.False(refused.GetProperty("ok").GetBoolean());
-        Assert.Contains("cannot be added to sheet 'A102'", refused.GetProperty("message").GetString());
+        Assert.Contains("cannot be added to sheet 'A102' (already on sheet 'A101')", refused.GetProperty("message").GetString());
     }
 }

@@ -142,8 +142,13 @@ public static class RevitNavigationTool
             if (target == null)
             {
                 // If viewName is null, both resolvers return null from their blank-query check,
-                // which leads to the not-found result.
-                target = ResolveSheet(doc, viewName!) ?? ResolveView(doc, viewName!);
+                // which leads to the not-found result. A sheet whose number or name equals the query
+                // wins; otherwise a view whose name equals it beats a sheet that only partly matches.
+                var sheet = ResolveSheet(doc, viewName!);
+                var view = ResolveView(doc, viewName!);
+                string key = NormalizeKey(viewName);
+                bool exactSheet = sheet != null && (NormalizeKey(sheet.SheetNumber) == key || NormalizeKey(sheet.Name) == key);
+                target = !exactSheet && view != null && NormalizeKey(view.Name) == key ? view : sheet ?? view;
             }
 
             if (target == null)
@@ -185,7 +190,7 @@ public static class RevitNavigationTool
             }
 
             var key = discipline.Trim().ToLowerInvariant();
-            ViewDiscipline d = key switch
+            ViewDiscipline? match = key switch
             {
                 "arch" or "architectural" or "architecture" => ViewDiscipline.Architectural,
                 "mech" or "hvac" or "mechanical" => ViewDiscipline.Mechanical,
@@ -193,8 +198,14 @@ public static class RevitNavigationTool
                 "plumb" or "plumbing" => ViewDiscipline.Plumbing,
                 "structural" or "struct" => ViewDiscipline.Structural,
                 "coordination" or "coord" => ViewDiscipline.Coordination,
-                _ => ViewDiscipline.Architectural
+                _ => null
             };
+
+            if (match is not ViewDiscipline d)
+            {
+                return RevitQueryTool.Fail($"Unknown discipline '{discipline}'.",
+                    "Use Architectural, Mechanical, Electrical, Plumbing, Structural or Coordination.");
+            }
 
             using var t = new Transaction(doc, $"AI: Set View Discipline ({d})");
             t.Start();
@@ -310,7 +321,7 @@ public static class RevitNavigationTool
             var tokens = category.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
             foreach (var token in tokens)
             {
-                // Tokens that do not resolve to a category are skipped with no message.
+                // Tokens that do not resolve to a category are skipped and named in the message.
                 if (RevitQueryTool.TryResolveCategory(token, out var builtIn, doc))
                 {
                     var catId = new ElementId(builtIn);
@@ -349,6 +360,10 @@ public static class RevitNavigationTool
                             messages.Add($"{action} {ids.Count} '{token}' element(s)");
                         }
                     }
+                }
+                else
+                {
+                    messages.Add($"Unknown category '{token}' skipped");
                 }
             }
             return;
@@ -422,11 +437,11 @@ public static class RevitNavigationTool
             }
             else
             {
-                // Most views can sit on only one sheet; the SHEET_NUMBER parameter is read only to
-                // name the other sheet in the message.
+                // Most views can sit on only one sheet; the view's VIEWPORT_SHEET_NUMBER parameter is
+                // read only to name the other sheet in the message.
                 if (!Viewport.CanAddViewToSheet(doc, sheet.Id, view.Id))
                 {
-                    var existingSheetStr = view.get_Parameter(BuiltInParameter.SHEET_NUMBER)?.AsString();
+                    var existingSheetStr = view.get_Parameter(BuiltInParameter.VIEWPORT_SHEET_NUMBER)?.AsString();
                     return RevitQueryTool.Fail($"View '{view.Name}' cannot be added to sheet '{sheet.SheetNumber}' (already on sheet '{existingSheetStr ?? "another"}').");
                 }
 
@@ -437,6 +452,7 @@ public static class RevitNavigationTool
             }
 
             // 4. Precise viewport fitting within drawing area using bounding box
+            string? fitError = null;
             using (var t = new Transaction(doc, "AI: Fit Viewport in Drawing Area"))
             {
                 t.Start();
@@ -462,7 +478,7 @@ public static class RevitNavigationTool
                     // math above.
                     viewport.SetBoxCenter(new XYZ(finalX, finalY, 0));
                 }
-                catch { }
+                catch (System.Exception ex) { fitError = ex.Message; }
                 t.Commit();
             }
 
@@ -479,7 +495,9 @@ public static class RevitNavigationTool
                 viewport_id = viewport.Id.Value,
                 sheet_number = sheet.SheetNumber,
                 view_name = view.Name,
-                message = $"Successfully placed and centered view '{view.Name}' on sheet '{sheet.SheetNumber} - {sheet.Name}' in the drawing area (Viewport ID {viewport.Id.Value})."
+                message = fitError == null
+                    ? $"Successfully placed and centered view '{view.Name}' on sheet '{sheet.SheetNumber} - {sheet.Name}' in the drawing area (Viewport ID {viewport.Id.Value})."
+                    : $"Placed view '{view.Name}' on sheet '{sheet.SheetNumber} - {sheet.Name}' (Viewport ID {viewport.Id.Value}), but could not center it in the drawing area: {fitError}"
             });
         }, cancellationToken);
     }
