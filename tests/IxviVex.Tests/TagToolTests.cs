@@ -65,6 +65,10 @@ public sealed class TagToolTests
         var removed = Parse(await RevitTagTool.RemoveTagAsync(elementId: pipes[1].Value));
         Assert.Equal(1, removed.GetProperty("tagsRemoved").GetInt32());
         Assert.Equal(new[] { pipes[0], pipes[2], box }, Tags().Select(t => t.Host));
+
+        // A category name that does not resolve removes no tag.
+        Assert.False(Parse(await RevitTagTool.RemoveTagAsync(category: "Pipse")).GetProperty("ok").GetBoolean());
+        Assert.Equal(3, Tags().Count);
     }
 
     [Fact]
@@ -86,6 +90,26 @@ public sealed class TagToolTests
         Assert.True(again.GetProperty("success").GetBoolean());
         Assert.Equal((0, 3), (again.GetProperty("tagsAdded").GetInt32(), again.GetProperty("skippedExisting").GetInt32()));
         Assert.Equal(pipes, Tags().Select(t => t.Host));
+
+        // Tagging all leaves rooms to room tags, so with the pipes tagged a room gives nothing to tag; furniture
+        // and plumbing fixtures are tagged with their tag types.
+        _revit.Change(doc => doc.Create.NewRoom(TestModel.Level(doc, "Level 0"), new UV(TestModel.Mm(2000), TestModel.Mm(2000))));
+        var rooms = Parse(await RevitTagTool.TagElementAsync(category: "all"));
+        Assert.Equal((true, 3), (rooms.GetProperty("success").GetBoolean(), rooms.GetProperty("skippedExisting").GetInt32()));
+        var fixtures = _revit.Change(doc => new[] { (BuiltInCategory.OST_Furniture, BuiltInCategory.OST_FurnitureTags), (BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_PlumbingFixtureTags) }
+            .Select(c =>
+            {
+                ProjectTemplate.LoadFamily(doc, c.Item2 + " Tag", c.Item2, "Standard");
+                return doc.AddElement(new FamilyInstance
+                {
+                    BuiltInCategoryValue = c.Item1,
+                    TypeIdValue = ProjectTemplate.LoadFamily(doc, c.Item1.ToString(), c.Item1, "Standard").Id,
+                    LevelIdValue = TestModel.Level(doc, "Level 0").Id,
+                    Location = new LocationPoint(new XYZ(TestModel.Mm(6000), 0, 0)),
+                }).Id;
+            }).ToList());
+        await RevitTagTool.TagElementAsync();
+        Assert.Equal(pipes.Concat(fixtures), Tags().Select(t => t.Host));
     }
 }
 

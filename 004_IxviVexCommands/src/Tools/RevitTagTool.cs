@@ -21,21 +21,23 @@ namespace IxviVex.Commands.Tools
     /// </summary>
     public static class RevitTagTool
     {
-        /// <summary>The full set of built-in categories that are taggable in Revit.</summary>
+        /// <summary>
+        /// The built-in categories that independent tags can tag in Revit. Rooms and areas are left out:
+        /// they take room and area tags, which IndependentTag.Create cannot place.
+        /// </summary>
         internal static readonly BuiltInCategory[] AllTaggableCategories = new[]
         {
             BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeSegments,
             BuiltInCategory.OST_FlexPipeCurves, BuiltInCategory.OST_PipeAccessory,
             BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves, BuiltInCategory.OST_DuctFitting,
-            BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_DuctAccessory,
+            BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_PlumbingFixtures,
             BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_MechanicalEquipmentSet,
-            BuiltInCategory.OST_Sprinklers, BuiltInCategory.OST_FabricationPipework, BuiltInCategory.OST_FabricationPipework,
-            BuiltInCategory.OST_FabricationDuctwork, BuiltInCategory.OST_FabricationDuctwork,
+            BuiltInCategory.OST_Sprinklers, BuiltInCategory.OST_FabricationPipework, BuiltInCategory.OST_FabricationDuctwork,
             BuiltInCategory.OST_ElectricalCircuit, BuiltInCategory.OST_ElectricalFixtures,
             BuiltInCategory.OST_ElectricalEquipment, BuiltInCategory.OST_CableTray, BuiltInCategory.OST_CableTrayFitting,
             BuiltInCategory.OST_Conduit, BuiltInCategory.OST_ConduitFitting, BuiltInCategory.OST_LightingFixtures,
             BuiltInCategory.OST_Walls, BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows,
-            BuiltInCategory.OST_Rooms, BuiltInCategory.OST_Areas,
+            BuiltInCategory.OST_Furniture,
             BuiltInCategory.OST_Floors, BuiltInCategory.OST_Ceilings,
             BuiltInCategory.OST_Roofs, BuiltInCategory.OST_Stairs,
             BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_StructuralColumns,
@@ -584,15 +586,16 @@ namespace IxviVex.Commands.Tools
                 else if (!string.IsNullOrWhiteSpace(category) || allInView)
                 {
                     var targetCat = BuiltInCategory.INVALID;
-                    // If the category does not resolve, hasCatFilter is false, and every tag in
-                    // the view is removed.
-                    bool hasCatFilter = !string.IsNullOrWhiteSpace(category) && RevitQueryTool.TryResolveCategory(category, out targetCat, doc);
+                    // A blank category, an "all" word or "Tags" removes every tag in the view. A
+                    // category that does not resolve removes none.
+                    bool removeAll = IsAllCategoryRequest(category) || category!.Trim().Equals("Tags", StringComparison.OrdinalIgnoreCase);
+                    bool hasCatFilter = !removeAll && RevitQueryTool.TryResolveCategory(category!, out targetCat, doc);
 
                     foreach (var tg in allTags)
                     {
                         if (!hasCatFilter)
                         {
-                            tagsToRemove.Add(tg.Id);
+                            if (removeAll) tagsToRemove.Add(tg.Id);
                             continue;
                         }
 

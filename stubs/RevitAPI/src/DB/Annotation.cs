@@ -21,13 +21,12 @@ namespace Autodesk.Revit.DB
 
         internal List<Reference> TaggedReferences { get; }
 
-        /// <summary>Each taggable category and the category of its tags.</summary>
+        /// <summary>Each category independent tags can tag and the category of its tags; rooms take room tags instead.</summary>
         internal static readonly Dictionary<BuiltInCategory, BuiltInCategory> TagCategories = new()
         {
             [BuiltInCategory.OST_Walls] = BuiltInCategory.OST_WallTags,
             [BuiltInCategory.OST_Doors] = BuiltInCategory.OST_DoorTags,
             [BuiltInCategory.OST_Windows] = BuiltInCategory.OST_WindowTags,
-            [BuiltInCategory.OST_Rooms] = BuiltInCategory.OST_RoomTags,
             [BuiltInCategory.OST_Floors] = BuiltInCategory.OST_FloorTags,
             [BuiltInCategory.OST_Furniture] = BuiltInCategory.OST_FurnitureTags,
             [BuiltInCategory.OST_PipeCurves] = BuiltInCategory.OST_PipeTags,
