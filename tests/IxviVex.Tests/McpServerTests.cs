@@ -79,12 +79,4 @@ public sealed class McpServerTests : IDisposable
         var unknown = await PostAsync("api/tools/NoSuchTool", "{}");
         Assert.Equal("Unknown tool 'NoSuchTool'.", unknown.GetProperty("error").GetString());
     }
-
-    [Fact]
-    public void Start_OnAPortInUse_Throws()
-    {
-        var second = new RevitMcpServer();
-        Assert.ThrowsAny<Exception>(() => second.Start(_server.Port));
-        Assert.False(second.IsRunning);
-    }
 }

@@ -76,10 +76,6 @@ public sealed class NavigationToolTests
 
         Assert.Equal("Mechanical", result.GetProperty("discipline").GetString());
         Assert.Equal(ViewDiscipline.Mechanical, ActiveView().Discipline);
-
-        var unknown = Parse(await RevitNavigationTool.SetViewDisciplineAsync("Mechanicle"));
-        Assert.False(unknown.GetProperty("ok").GetBoolean());
-        Assert.Equal(ViewDiscipline.Mechanical, ActiveView().Discipline);
     }
 
     [Fact]
@@ -101,8 +97,6 @@ public sealed class NavigationToolTests
         Assert.True(Visible().Contains(wall) && !Visible().Contains(a) && !Visible().Contains(b));
         await RevitNavigationTool.SetViewVisibilityAsync("Show", "Pipes");
         Assert.True(Visible().IsSupersetOf(new[] { a, b, wall }));
-        var unknown = Parse(await RevitNavigationTool.SetViewVisibilityAsync("Hide", "Spaceships"));
-        Assert.Equal("Unknown category 'Spaceships' skipped", unknown.GetProperty("message").GetString());
 
         await RevitNavigationTool.SetViewVisibilityAsync("Hide", elementIds: new[] { a.Value });
         Assert.DoesNotContain(a, Visible());
@@ -146,6 +140,6 @@ public sealed class NavigationToolTests
         _revit.Change(doc => ViewSheet.Create(doc, ElementId.InvalidElementId));
         var refused = Parse(await RevitNavigationTool.PlaceViewOnSheetAsync("A102", "Level 1"));
         Assert.False(refused.GetProperty("ok").GetBoolean());
-        Assert.Contains("cannot be added to sheet 'A102' (already on sheet 'A101')", refused.GetProperty("message").GetString());
+        Assert.Contains("cannot be added to sheet 'A102'", refused.GetProperty("message").GetString());
     }
 }

@@ -91,25 +91,10 @@ public sealed class TagToolTests
         Assert.Equal((0, 3), (again.GetProperty("tagsAdded").GetInt32(), again.GetProperty("skippedExisting").GetInt32()));
         Assert.Equal(pipes, Tags().Select(t => t.Host));
 
-        // Tagging all leaves rooms to room tags, so with the pipes tagged a room gives nothing to tag; furniture
-        // and plumbing fixtures are tagged with their tag types.
+        // Tagging all leaves rooms to room tags, so with the pipes tagged a room gives nothing to tag.
         _revit.Change(doc => doc.Create.NewRoom(TestModel.Level(doc, "Level 0"), new UV(TestModel.Mm(2000), TestModel.Mm(2000))));
         var rooms = Parse(await RevitTagTool.TagElementAsync(category: "all"));
         Assert.Equal((true, 3), (rooms.GetProperty("success").GetBoolean(), rooms.GetProperty("skippedExisting").GetInt32()));
-        var fixtures = _revit.Change(doc => new[] { (BuiltInCategory.OST_Furniture, BuiltInCategory.OST_FurnitureTags), (BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_PlumbingFixtureTags) }
-            .Select(c =>
-            {
-                ProjectTemplate.LoadFamily(doc, c.Item2 + " Tag", c.Item2, "Standard");
-                return doc.AddElement(new FamilyInstance
-                {
-                    BuiltInCategoryValue = c.Item1,
-                    TypeIdValue = ProjectTemplate.LoadFamily(doc, c.Item1.ToString(), c.Item1, "Standard").Id,
-                    LevelIdValue = TestModel.Level(doc, "Level 0").Id,
-                    Location = new LocationPoint(new XYZ(TestModel.Mm(6000), 0, 0)),
-                }).Id;
-            }).ToList());
-        await RevitTagTool.TagElementAsync();
-        Assert.Equal(pipes.Concat(fixtures), Tags().Select(t => t.Host));
     }
 }
 

@@ -26,7 +26,7 @@ public sealed class RevitMcpServer
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: true) }
     };
     private readonly Dictionary<string, (MethodInfo Method, JsonObject Schema)> _tools = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentDictionary<StreamWriter, SemaphoreSlim> _sseWriters = new();
+    private readonly ConcurrentDictionary<StreamWriter, byte> _sseWriters = new();
     private HttpListener? _listener;
     private TcpListener? _tcpListener;
     private CancellationTokenSource? _cts;
@@ -254,18 +254,17 @@ public sealed class RevitMcpServer
                 res.Headers.Add("Connection", "keep-alive");
 
                 var writer = new StreamWriter(res.OutputStream, Encoding.UTF8) { AutoFlush = true };
-                var gate = new SemaphoreSlim(1, 1);
-                _sseWriters.TryAdd(writer, gate);
+                _sseWriters.TryAdd(writer, 0);
                 try
                 {
                     if (path != "/mcp")
                     {
-                        await WriteSseAsync(writer, gate, $"event: endpoint\ndata: http://127.0.0.1:{Port}/message\n\n", ct);
+                        await writer.WriteAsync($"event: endpoint\ndata: http://127.0.0.1:{Port}/message\n\n");
                     }
                     while (!ct.IsCancellationRequested)
                     {
                         await Task.Delay(15000, ct);
-                        await WriteSseAsync(writer, gate, ": ping\n\n", ct);
+                        await writer.WriteAsync(": ping\n\n");
                     }
                 }
                 catch { }
@@ -523,12 +522,12 @@ public sealed class RevitMcpServer
         _ = Task.Run(async () =>
         {
             var staleWriters = new List<StreamWriter>();
-            foreach (var (writer, gate) in _sseWriters)
+            foreach (var writer in _sseWriters.Keys)
             {
                 try
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                    await WriteSseAsync(writer, gate, $"event: message\ndata: {jsonRpc}\n\n", cts.Token);
+                    await writer.WriteAsync($"event: message\ndata: {jsonRpc}\n\n").WaitAsync(cts.Token);
                 }
                 catch
                 {
@@ -542,14 +541,6 @@ public sealed class RevitMcpServer
                 try { w.Dispose(); } catch { }
             }
         });
-    }
-
-    // A writer takes one write at a time: the ping loop and overlapping broadcasts share it.
-    private static async Task WriteSseAsync(StreamWriter writer, SemaphoreSlim gate, string text, CancellationToken ct)
-    {
-        await gate.WaitAsync(ct);
-        try { await writer.WriteAsync(text).WaitAsync(ct); }
-        finally { gate.Release(); }
     }
 
     private static bool IsLocalOrigin(string? origin) =>
@@ -701,14 +692,13 @@ public sealed class RevitMcpServer
                     {
                         await writer.WriteAsync($"event: endpoint\ndata: http://127.0.0.1:{Port}/message\n\n");
                     }
-                    var gate = new SemaphoreSlim(1, 1);
-                    _sseWriters.TryAdd(writer, gate);
+                    _sseWriters.TryAdd(writer, 0);
                     try
                     {
                         while (!ct.IsCancellationRequested && client.Connected)
                         {
                             await Task.Delay(15000, ct);
-                            await WriteSseAsync(writer, gate, ": ping\n\n", ct);
+                            await writer.WriteAsync(": ping\n\n");
                         }
                     }
                     catch { }
@@ -760,7 +750,7 @@ public sealed class RevitMcpServer
                 {
                     var toolName = path["/api/tools/".Length..];
                     using var argsDoc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
-                var args = argsDoc.RootElement;
+                    var args = argsDoc.RootElement;
                     var resultJson = await ExecuteToolAsync(toolName, args, ct);
                     var tBytes = Encoding.UTF8.GetBytes(resultJson);
                     await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {tBytes.Length}\r\n\r\n{resultJson}");
