@@ -370,7 +370,7 @@ namespace IxviVex.Commands.Tools
                                 // is counted neither as tagged nor as a failure.
                                 if (bb == null) continue;
                                 var center = (bb.Min + bb.Max) / 2.0;
-                                // Apply model-space+Y offset of 1 ft to avoid overlapping the host
+                                // Offset 1 ft in model +X and +Y to avoid overlapping the host
                                 tagPoint = new XYZ(center.X + 1.0, center.Y + 1.0, center.Z);
                             }
 
@@ -382,7 +382,7 @@ namespace IxviVex.Commands.Tools
 
                             var reference = new Reference(el);
 
-                            // Determine leader: default true for MEP pipes/ducts, else false
+                            // Determine leader: default true for pipes, ducts, cable trays and conduits, else false
                             bool useLeader = addLeader ?? (el is Pipe || el is Duct || el is CableTray || el is Conduit);
 
                             IndependentTag? newTag = null;
@@ -736,8 +736,8 @@ namespace IxviVex.Commands.Tools
                 // These sizes scale paper millimetres to model feet: a paper size in metres times
                 // the view scale, divided by 0.3048 metres per foot. At scale 100 the head text
                 // width floor is 0.018 × 100 / 0.3048 ≈ 5.91 ft.
-                double standardHeadTextHeightFt = 0.018 * viewScale / 0.3048;
-                double tagLegFt = 0.005 * viewScale / 0.3048;
+                double minTagWidthFt = 0.018 * viewScale / 0.3048;
+                double tagHeightFt = 0.005 * viewScale / 0.3048;
                 double headBodyHeightFt = 0.006 * viewScale / 0.3048;
                 // The spacing is floored at 200 mm and then at the head body height, so tags never
                 // pack closer than that. With 350 mm at scale 100: 350 / 304.8 ≈ 1.15 ft, raised
@@ -800,8 +800,8 @@ namespace IxviVex.Commands.Tools
                         catch { }
                     }
 
-                    double wFt = standardHeadTextHeightFt;
-                    double hFt = tagLegFt;
+                    double wFt = minTagWidthFt;
+                    double hFt = tagHeightFt;
                     try
                     {
                         string txt = tag.TagText;
@@ -809,8 +809,8 @@ namespace IxviVex.Commands.Tools
                         // Width is estimated from character count, with at least 5 characters and
                         // 7 when the text is null. At scale 100, 10 characters give 10 × 0.0022 ×
                         // 100 / 0.3048 ≈ 7.22 ft, then raised to at least 5.91 ft.
-                        double calcW = Math.Max(len, 5) * 0.0022 * viewScale / 0.3048;
-                        wFt = Math.Max(calcW, standardHeadTextHeightFt);
+                        double estimatedWidthFt = Math.Max(len, 5) * 0.0022 * viewScale / 0.3048;
+                        wFt = Math.Max(estimatedWidthFt, minTagWidthFt);
                     }
                     catch { }
 
@@ -841,14 +841,14 @@ namespace IxviVex.Commands.Tools
 
                 // Determine layout axis placement
                 bool headsAlongScreenU = true;
-                var pipes = items.Where(i => i.HostElement?.Location is LocationCurve).ToList();
-                if (pipes.Count > 0)
+                var curveHostedItems = items.Where(i => i.HostElement?.Location is LocationCurve).ToList();
+                if (curveHostedItems.Count > 0)
                 {
-                    var firstLc = (LocationCurve)pipes.First().HostElement!.Location!;
-                    var d = (firstLc.Curve.GetEndPoint(1) - firstLc.Curve.GetEndPoint(0)).Normalize();
+                    var firstLc = (LocationCurve)curveHostedItems.First().HostElement!.Location!;
+                    var runDir = (firstLc.Curve.GetEndPoint(1) - firstLc.Curve.GetEndPoint(0)).Normalize();
                     // The row direction comes from the first curve-hosted item only. If that curve
                     // runs more across the screen than up it, the heads line up horizontally.
-                    headsAlongScreenU = Math.Abs(d.DotProduct(screenRight)) >= Math.Abs(d.DotProduct(screenUp));
+                    headsAlongScreenU = Math.Abs(runDir.DotProduct(screenRight)) >= Math.Abs(runDir.DotProduct(screenUp));
                 }
                 else
                 {
@@ -871,7 +871,7 @@ namespace IxviVex.Commands.Tools
                 tx.Start();
 
                 int resolvedCount = 0;
-                var tagsInView = new List<long>();
+                var movedTagIds = new List<long>();
 
                 if (headsAlongScreenU)
                 {
@@ -880,27 +880,27 @@ namespace IxviVex.Commands.Tools
                     // The row is centred on the mean attach position. The cursor starts at the
                     // centre of the first tag. For example, with widths 6 and 8, clearance 2 and
                     // mean 0, the total is 16, so the first centre is −8 + 3 = −5.
-                    double currentLeftEdge = ordered.Average(p => p.AttachU) - totalSpan * 0.5 + ordered[0].WidthFt * 0.5;
+                    double cursor = ordered.Average(p => p.AttachU) - totalSpan * 0.5 + ordered[0].WidthFt * 0.5;
 
                     for (int i = 0; i < ordered.Count; i++)
                     {
                         var it = ordered[i];
                         if (i > 0)
-                            currentLeftEdge += (ordered[i - 1].WidthFt + it.WidthFt) * 0.5 + clearanceFt;
+                            cursor += (ordered[i - 1].WidthFt + it.WidthFt) * 0.5 + clearanceFt;
 
                         // A head is never placed before its own attach point along the row. When
                         // it is pushed forward, the cursor follows, so later tags stay behind it.
-                        double newHeadU = Math.Max(currentLeftEdge, it.AttachU);
-                        currentLeftEdge = Math.Max(currentLeftEdge, newHeadU);
+                        double newHeadU = Math.Max(cursor, it.AttachU);
+                        cursor = Math.Max(cursor, newHeadU);
 
                         double newHeadV = it.AttachV + perpSign * offsetFt;
 
                         // The new head is built as an offset within the view plane from the attach
                         // point. This keeps the attach point's depth along the view direction
                         // unchanged.
-                        XYZ newHeadPt = (newHeadU - it.AttachU) * screenRight +
-                                        (newHeadV - it.AttachV) * screenUp;
-                        XYZ target = it.AttachPt + newHeadPt;
+                        XYZ headOffset = (newHeadU - it.AttachU) * screenRight +
+                                         (newHeadV - it.AttachV) * screenUp;
+                        XYZ target = it.AttachPt + headOffset;
 
                         // A leader is forced on before the head moves, so every rearranged tag
                         // stays visually tied to its host.
@@ -923,7 +923,7 @@ namespace IxviVex.Commands.Tools
                         }
                         catch { }
 
-                        tagsInView.Add(it.Tag.Id.Value);
+                        movedTagIds.Add(it.Tag.Id.Value);
                         resolvedCount++;
                     }
                 }
@@ -933,22 +933,22 @@ namespace IxviVex.Commands.Tools
                     double totalSpan = ordered.Sum(p => p.HeightFt) + (ordered.Count - 1) * clearanceFt;
                     // This is the vertical twin of the horizontal branch. The cursor walks up the
                     // screen using HeightFt in place of width.
-                    double currentLeftEdge = ordered.Average(p => p.AttachV) - totalSpan * 0.5 + ordered[0].HeightFt * 0.5;
+                    double cursor = ordered.Average(p => p.AttachV) - totalSpan * 0.5 + ordered[0].HeightFt * 0.5;
 
                     for (int i = 0; i < ordered.Count; i++)
                     {
                         var it = ordered[i];
                         if (i > 0)
-                            currentLeftEdge += (ordered[i - 1].HeightFt + it.HeightFt) * 0.5 + clearanceFt;
+                            cursor += (ordered[i - 1].HeightFt + it.HeightFt) * 0.5 + clearanceFt;
 
-                        double newHeadV = Math.Max(currentLeftEdge, it.AttachV);
-                        currentLeftEdge = Math.Max(currentLeftEdge, newHeadV);
+                        double newHeadV = Math.Max(cursor, it.AttachV);
+                        cursor = Math.Max(cursor, newHeadV);
 
                         double newHeadU = it.AttachU + perpSign * offsetFt;
 
-                        XYZ newHeadPt = (newHeadU - it.AttachU) * screenRight +
-                                        (newHeadV - it.AttachV) * screenUp;
-                        XYZ target = it.AttachPt + newHeadPt;
+                        XYZ headOffset = (newHeadU - it.AttachU) * screenRight +
+                                         (newHeadV - it.AttachV) * screenUp;
+                        XYZ target = it.AttachPt + headOffset;
 
                         it.Tag.HasLeader = true;
                         try { it.Tag.LeaderEndCondition = LeaderEndCondition.Attached; } catch { }
@@ -967,7 +967,7 @@ namespace IxviVex.Commands.Tools
                         }
                         catch { }
 
-                        tagsInView.Add(it.Tag.Id.Value);
+                        movedTagIds.Add(it.Tag.Id.Value);
                         resolvedCount++;
                     }
                 }
@@ -980,7 +980,7 @@ namespace IxviVex.Commands.Tools
                     success = true,
                     message = $"Successfully resolved tag clashes and uncrossed leader lines for {resolvedCount} tags.",
                     count = resolvedCount,
-                    tagElementIds = tagsInView.Take(20).ToList(),
+                    tagElementIds = movedTagIds.Take(20).ToList(),
                     viewName = activeView.Name
                 });
             }, cancellationToken);
