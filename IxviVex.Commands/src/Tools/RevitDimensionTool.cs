@@ -237,17 +237,14 @@ public static class RevitDimensionTool
                 }
 
                 var refs = ExtractElementReferences(el, view);
-                Reference? center = refs.center;
-                Reference? start = refs.start;
-                Reference? end = refs.end;
 
                 linearInfos.Add(new LinearElementInfo
                 {
                     Element = el,
                     Line = ln,
-                    CenterlineReference = center,
-                    StartPointReference = start,
-                    EndPointReference = end
+                    CenterlineReference = refs.center,
+                    StartPointReference = refs.start,
+                    EndPointReference = refs.end
                 });
             }
 
@@ -304,7 +301,7 @@ public static class RevitDimensionTool
                         double centerAxisProj = distinctGroup.Average(r => r.MidPoint.DotProduct(axisDir));
                         // The dimension line is placed at the average position along the run, so
                         // it crosses the middle of the group rather than one element's end.
-                        XYZ centerAxisTransVec = axisDir * centerAxisProj + (view is ViewPlan ? new XYZ(0, 0, viewZ) : XYZ.Zero);
+                        XYZ dimLineAnchor = axisDir * centerAxisProj + (view is ViewPlan ? new XYZ(0, 0, viewZ) : XYZ.Zero);
 
                         // Project start element and end element mid points onto perp axis
                         double startProjPerp = distinctGroup[0].MidPoint.DotProduct(perp);
@@ -312,8 +309,8 @@ public static class RevitDimensionTool
 
                         // The line extends offsetFeet past the outermost runs on both sides; e.g.
                         // runs at perp 0 and 3 ft with a 2 ft offset span from -2 to 5 ft.
-                        XYZ dimLineStart = centerAxisTransVec + perp * (startProjPerp - offsetFeet);
-                        XYZ dimLineEnd = centerAxisTransVec + perp * (endProjPerp + offsetFeet);
+                        XYZ dimLineStart = dimLineAnchor + perp * (startProjPerp - offsetFeet);
+                        XYZ dimLineEnd = dimLineAnchor + perp * (endProjPerp + offsetFeet);
 
                         // If it is a floor plan, keep Z locked at the view elevation (viewZ)
                         if (view is ViewPlan)
@@ -383,17 +380,17 @@ public static class RevitDimensionTool
                         // the element and clear of it.
                         XYZ offsetDir = runDir.CrossProduct(viewDir).Normalize();
 
-                        XYZ s1 = p0 + offsetDir * offsetFeet;
-                        XYZ e1 = p1 + offsetDir * offsetFeet;
+                        XYZ dimLineStart = p0 + offsetDir * offsetFeet;
+                        XYZ dimLineEnd = p1 + offsetDir * offsetFeet;
 
                         // If it is a floor plan, keep Z at view plane elevation (viewZ)
                         if (view is ViewPlan)
                         {
-                            s1 = new XYZ(s1.X, s1.Y, viewZ);
-                            e1 = new XYZ(e1.X, e1.Y, viewZ);
+                            dimLineStart = new XYZ(dimLineStart.X, dimLineStart.Y, viewZ);
+                            dimLineEnd = new XYZ(dimLineEnd.X, dimLineEnd.Y, viewZ);
                         }
 
-                        Line dimLine = Line.CreateBound(s1, e1);
+                        Line dimLine = Line.CreateBound(dimLineStart, dimLineEnd);
                         var referenceArray = new ReferenceArray();
                         referenceArray.Append(info.StartPointReference);
                         referenceArray.Append(info.EndPointReference);
