@@ -262,18 +262,18 @@ public static class RevitQueryTool
             }
 
             // ── Project Document Branch ───────────────────────────────────────────
-            var dc = new FilteredElementCollector(doc);
+            var collector = new FilteredElementCollector(doc);
             // A category that cannot be resolved is ignored here, and the search covers every
             // category. The response still echoes the requested name in applied_category_filter.
             if (!string.IsNullOrWhiteSpace(category) &&
                 TryResolveCategory(category, out var bic, doc))
             {
-                dc = dc.OfCategory(bic);
+                collector = collector.OfCategory(bic);
             }
 
             // Sorting happens before Take(20), so the first 20 types by family name then type name
             // are returned. "count" is the returned count, not the total.
-            var results = dc.WhereElementIsElementType()
+            var results = collector.WhereElementIsElementType()
                 .Cast<ElementType>()
                 .Where(t => filter == null ||
                     t.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) ||
@@ -397,9 +397,9 @@ public static class RevitQueryTool
     internal static bool TryResolveCategory(string raw, out Autodesk.Revit.DB.BuiltInCategory category,
         Autodesk.Revit.DB.Document? doc = null)
     {
-        // -1 marks "not resolved" for every path through this method, and the final return
+        // INVALID marks "not resolved" for every path through this method, and the final return
         // compares against the same value, so each fallback must assign it when nothing matches.
-        category = (Autodesk.Revit.DB.BuiltInCategory)(-1L);
+        category = Autodesk.Revit.DB.BuiltInCategory.INVALID;
         if (string.IsNullOrWhiteSpace(raw)) return false;
 
         var trimmed = raw.Trim();
@@ -477,10 +477,10 @@ public static class RevitQueryTool
                 => Autodesk.Revit.DB.BuiltInCategory.OST_Sheets,
             "view" or "views"
                 => Autodesk.Revit.DB.BuiltInCategory.OST_Views,
-            _ => (Autodesk.Revit.DB.BuiltInCategory)(-1L)
+            _ => Autodesk.Revit.DB.BuiltInCategory.INVALID
         };
 
-        return category != (Autodesk.Revit.DB.BuiltInCategory)(-1L);
+        return category != Autodesk.Revit.DB.BuiltInCategory.INVALID;
     }
 
     /// <summary>
