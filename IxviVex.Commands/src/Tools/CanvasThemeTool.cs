@@ -341,24 +341,24 @@ public static class CanvasThemeTool
 
             // Taken from the computed new theme; ok is decided by reading both themes back, as the
             // other tools do.
-            string appliedTheme = isCurrentlyLight ? "dark" : "light";
+            string requestedTheme = isCurrentlyLight ? "dark" : "light";
 
             if (!UIThemeManager.CurrentTheme.Equals(newTheme) || !UIThemeManager.CurrentCanvasTheme.Equals(newTheme))
             {
                 return RevitQueryTool.Json(new
                 {
                     ok = false,
-                    requested_theme = appliedTheme,
+                    requested_theme = requestedTheme,
                     reason = reason ?? "Theme did not fully change.",
-                    message = $"Revit theme could not be toggled to {appliedTheme} mode."
+                    message = $"Revit theme could not be toggled to {requestedTheme} mode."
                 }, indented: false);
             }
 
             return RevitQueryTool.Json(new
             {
                 ok = true,
-                theme = appliedTheme,
-                message = $"Revit UI theme and canvas background toggled to {appliedTheme} mode."
+                theme = requestedTheme,
+                message = $"Revit UI theme and canvas background toggled to {requestedTheme} mode."
             }, indented: false);
         }, cancellationToken);
     }

@@ -313,7 +313,6 @@ public static class RevitNavigationTool
         List<string> messages)
     {
         bool isHide = action == "hide";
-        bool isShow = action is "show" or "unhide";
         bool isIsolate = action == "isolate";
 
         if (!string.IsNullOrWhiteSpace(category))
@@ -441,8 +440,8 @@ public static class RevitNavigationTool
                 // read only to name the other sheet in the message.
                 if (!Viewport.CanAddViewToSheet(doc, sheet.Id, view.Id))
                 {
-                    var existingSheetStr = view.get_Parameter(BuiltInParameter.VIEWPORT_SHEET_NUMBER)?.AsString();
-                    return RevitQueryTool.Fail($"View '{view.Name}' cannot be added to sheet '{sheet.SheetNumber}' (already on sheet '{existingSheetStr ?? "another"}').");
+                    var otherSheetNumber = view.get_Parameter(BuiltInParameter.VIEWPORT_SHEET_NUMBER)?.AsString();
+                    return RevitQueryTool.Fail($"View '{view.Name}' cannot be added to sheet '{sheet.SheetNumber}' (already on sheet '{otherSheetNumber ?? "another"}').");
                 }
 
                 using var t = new Transaction(doc, "AI: Place View on Sheet");
@@ -538,12 +537,12 @@ public static class RevitNavigationTool
         if (sheet.Outline != null)
         {
             double totalW = sheet.Outline.Max.U - sheet.Outline.Min.U;
-            double totalV = sheet.Outline.Max.V - sheet.Outline.Min.V;
+            double totalH = sheet.Outline.Max.V - sheet.Outline.Min.V;
             return (
                 sheet.Outline.Min.U + totalW * 0.03,
                 sheet.Outline.Max.U - totalW * 0.22,
-                sheet.Outline.Min.V + totalV * 0.04,
-                sheet.Outline.Max.V - totalV * 0.04
+                sheet.Outline.Min.V + totalH * 0.04,
+                sheet.Outline.Max.V - totalH * 0.04
             );
         }
 
