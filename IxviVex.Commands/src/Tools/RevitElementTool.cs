@@ -740,7 +740,7 @@ public static class RevitElementTool
                 .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            var solidFill = FindSolidFillId(doc);
+            var solidFillId = FindSolidFillId(doc);
             var legend = new List<object>();
 
             using var tx = new Transaction(doc, $"AI: Color {category} by {parameterName}");
@@ -749,7 +749,7 @@ public static class RevitElementTool
             for (int i = 0; i < groups.Count; i++)
             {
                 var colour = PaletteColor(i, groups.Count);
-                var ogs = ColorOverride(colour, solidFill);
+                var ogs = ColorOverride(colour, solidFillId);
                 foreach (var (element, _) in groups[i])
                     view.SetElementOverrides(element.Id, ogs);
                 legend.Add(new { value = groups[i].Key, color = ToHex(colour), count = groups[i].Count() });
@@ -870,7 +870,7 @@ public static class RevitElementTool
     }
 
     /// <summary>
-    /// Exact type name or "Family: Type" first, then ignoring spaces and punctuation, then by
+    /// Exact type name or "Family: Type" first, then ignoring case, spaces, dashes and underscores, then by
     /// containment. The category, when given, keeps a door's type from matching a wall.
     /// </summary>
     private static ElementType? FindType(Document doc, string typeName, Category? category)
