@@ -306,6 +306,6 @@ public partial class AIChatView : UserControl
 
     private void PopOutButton_Click(object sender, RoutedEventArgs e)
     {
-        AIChatWindow.OpenFullScreen();
+        AIChatWindow.OpenPoppedOut();
     }
 }

@@ -8,7 +8,7 @@ namespace IxviVex.Commands.Views;
 public partial class AIChatWindow : Window
 {
     // Opening again reveals this existing instance instead of a duplicate window.
-    private static AIChatWindow _fullScreenWindow;
+    private static AIChatWindow _poppedOutWindow;
     // HWND of Revit; when set, the window is owned by it so it stays above Revit
     // and minimizes together with it.
     private static nint _revitWindowHandle;
@@ -26,11 +26,11 @@ public partial class AIChatWindow : Window
         _revitWindowHandle = ownerHandle;
     }
 
-    public static void OpenFullScreen()
+    public static void OpenPoppedOut()
     {
         // A closed window cannot be shown again, so an instance is reused only while it is still
         // loaded; otherwise a new one is built.
-        if (_fullScreenWindow is { IsLoaded: true } window)
+        if (_poppedOutWindow is { IsLoaded: true } window)
         {
             if (window.WindowState == WindowState.Minimized)
                 window.WindowState = WindowState.Normal;
@@ -39,29 +39,29 @@ public partial class AIChatWindow : Window
         }
 
         // Keep the launch size predictable and centered in the work area.
-        var screenWidth = SystemParameters.WorkArea.Width;
-        var screenHeight = SystemParameters.WorkArea.Height;
-        var width = Math.Max(520, Math.Round(screenWidth * 0.50));
+        var workAreaWidth = SystemParameters.WorkArea.Width;
+        var workAreaHeight = SystemParameters.WorkArea.Height;
+        var width = Math.Max(520, Math.Round(workAreaWidth * 0.50));
         // For example, a 1920×1040 work area gives width 960 and height 820 (the 915 that 88%
         // would give is capped), placed 480 from the left and 110 from the top.
-        var height = Math.Min(820, Math.Round(screenHeight * 0.88));
+        var height = Math.Min(820, Math.Round(workAreaHeight * 0.88));
 
-        var fullScreenWindow = new AIChatWindow
+        var newWindow = new AIChatWindow
         {
             WindowState = WindowState.Normal,
             Width = width,
             Height = height,
-            Left = Math.Round(SystemParameters.WorkArea.Left + (screenWidth - width) / 2),
-            Top = Math.Round(SystemParameters.WorkArea.Top + (screenHeight - height) / 2),
+            Left = Math.Round(SystemParameters.WorkArea.Left + (workAreaWidth - width) / 2),
+            Top = Math.Round(SystemParameters.WorkArea.Top + (workAreaHeight - height) / 2),
         };
 
         // Owning it from the Revit main window keeps it above Revit.
         if (_revitWindowHandle != IntPtr.Zero)
-            new WindowInteropHelper(fullScreenWindow).Owner = _revitWindowHandle;
+            new WindowInteropHelper(newWindow).Owner = _revitWindowHandle;
 
-        _fullScreenWindow = fullScreenWindow;
+        _poppedOutWindow = newWindow;
         // Clearing the reference on close makes the next call build a fresh window.
-        fullScreenWindow.Closed += (_, _) => _fullScreenWindow = null;
-        fullScreenWindow.Show();
+        newWindow.Closed += (_, _) => _poppedOutWindow = null;
+        newWindow.Show();
     }
 }

@@ -123,10 +123,10 @@ namespace IxviVex.Commands.Views
 
                 // The saved model is reselected only when it has a value. If the ID is not in the
                 // list, SelectedValue leaves no selection, and the user has to pick again.
-                var existingModel = _settings.GetProfile(SelectedProvider).ModelId;
-                if (!string.IsNullOrWhiteSpace(existingModel))
+                var savedModelId = _settings.GetProfile(SelectedProvider).ModelId;
+                if (!string.IsNullOrWhiteSpace(savedModelId))
                 {
-                    ModelComboBox.SelectedValue = existingModel;
+                    ModelComboBox.SelectedValue = savedModelId;
                 }
 
                 StatusText.Text = models.Count == 0
