@@ -131,8 +131,8 @@ public sealed class RevitMcpServer
                 if (pType.IsEnum)
                 {
                     var enumValues = new JsonArray();
-                    foreach (var name_ in Enum.GetNames(pType))
-                        enumValues.Add(name_);
+                    foreach (var enumName in Enum.GetNames(pType))
+                        enumValues.Add(enumName);
                     propSchema["enum"] = enumValues;
                 }
 
@@ -486,11 +486,7 @@ public sealed class RevitMcpServer
                     // Dispose of the cancellation source once the tool task finishes and return an explanatory error.
                     var localCts = timeoutCts;
                     timeoutCts = null;
-                    _ = task.ContinueWith(t =>
-                    {
-                        try { if (t.IsCompletedSuccessfully) return; _ = t.IsFaulted; }
-                        finally { localCts.Dispose(); }
-                    }, TaskScheduler.Default);
+                    _ = task.ContinueWith(_ => localCts.Dispose(), TaskScheduler.Default);
 
                     return JsonSerializer.Serialize(new
                     {
@@ -589,10 +585,10 @@ public sealed class RevitMcpServer
 
         if (method == "tools/call")
         {
-            var prms = root.GetProperty("params");
-            var toolName = prms.GetProperty("name").GetString() ?? "";
+            var callParams = root.GetProperty("params");
+            var toolName = callParams.GetProperty("name").GetString() ?? "";
             using var emptyArguments = JsonDocument.Parse("{}");
-            var arguments = prms.TryGetProperty("arguments", out var argsElem) ? argsElem : emptyArguments.RootElement;
+            var arguments = callParams.TryGetProperty("arguments", out var argsElem) ? argsElem : emptyArguments.RootElement;
 
             var resultJson = await ExecuteToolAsync(toolName, arguments, ct);
 
@@ -656,8 +652,8 @@ public sealed class RevitMcpServer
 
                 var httpMethod = parts[0].ToUpperInvariant();
                 var rawUrl = parts[1];
-                var questMark = rawUrl.IndexOf('?');
-                var path = (questMark >= 0 ? rawUrl[..questMark] : rawUrl).TrimEnd('/');
+                var queryStart = rawUrl.IndexOf('?');
+                var path = (queryStart >= 0 ? rawUrl[..queryStart] : rawUrl).TrimEnd('/');
 
                 // Read headers to get Content-Length
                 int contentLength = 0;
@@ -712,16 +708,16 @@ public sealed class RevitMcpServer
                 {
                     // Read exactly Content-Length bytes of body
                     var buffer = new char[contentLength];
-                    int totalRead = 0;
+                    int charsRead = 0;
                     int bytesRead = 0;
-                    while (bytesRead < contentLength && totalRead < contentLength)
+                    while (bytesRead < contentLength && charsRead < contentLength)
                     {
-                        var read = await reader.ReadAsync(buffer, totalRead, Math.Min(contentLength - bytesRead, contentLength - totalRead));
+                        var read = await reader.ReadAsync(buffer, charsRead, Math.Min(contentLength - bytesRead, contentLength - charsRead));
                         if (read <= 0) break;
-                        bytesRead += Encoding.UTF8.GetByteCount(buffer, totalRead, read);
-                        totalRead += read;
+                        bytesRead += Encoding.UTF8.GetByteCount(buffer, charsRead, read);
+                        charsRead += read;
                     }
-                    body = new string(buffer, 0, totalRead);
+                    body = new string(buffer, 0, charsRead);
                 }
 
                 if (httpMethod == "POST" && (path == "/message" || path == "/mcp/message" || path == "/mcp"))
@@ -734,15 +730,15 @@ public sealed class RevitMcpServer
                         return;
                     }
 
-                    var rBytes = Encoding.UTF8.GetBytes(result);
-                    await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {rBytes.Length}\r\n\r\n{result}");
+                    var responseBytes = Encoding.UTF8.GetBytes(result);
+                    await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {responseBytes.Length}\r\n\r\n{result}");
                     return;
                 }
 
                 if (httpMethod == "GET" && path == "/openapi.json")
                 {
-                    var oBytes = Encoding.UTF8.GetBytes(_openApiJson);
-                    await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {oBytes.Length}\r\n\r\n{_openApiJson}");
+                    var openApiBytes = Encoding.UTF8.GetBytes(_openApiJson);
+                    await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {openApiBytes.Length}\r\n\r\n{_openApiJson}");
                     return;
                 }
 
@@ -752,8 +748,8 @@ public sealed class RevitMcpServer
                     using var argsDoc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
                     var args = argsDoc.RootElement;
                     var resultJson = await ExecuteToolAsync(toolName, args, ct);
-                    var tBytes = Encoding.UTF8.GetBytes(resultJson);
-                    await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {tBytes.Length}\r\n\r\n{resultJson}");
+                    var toolResultBytes = Encoding.UTF8.GetBytes(resultJson);
+                    await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {toolResultBytes.Length}\r\n\r\n{resultJson}");
                     return;
                 }
 
@@ -766,8 +762,8 @@ public sealed class RevitMcpServer
                     mcp_sse = $"http://127.0.0.1:{Port}/sse",
                     openapi = $"http://127.0.0.1:{Port}/openapi.json"
                 });
-                var iBytes = Encoding.UTF8.GetBytes(info);
-                await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {iBytes.Length}\r\n\r\n{info}");
+                var infoBytes = Encoding.UTF8.GetBytes(info);
+                await writer.WriteAsync($"HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {infoBytes.Length}\r\n\r\n{info}");
             }
             catch { }
         }
