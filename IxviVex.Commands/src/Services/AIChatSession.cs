@@ -30,8 +30,7 @@ namespace IxviVex.Commands.Services
             {
                 try
                 {
-                    IReadOnlyList<ChatConversation> history = HistoryStore.LoadAll();
-                    ViewModel.SetHistory(history);
+                    ViewModel.SetHistory(HistoryStore.LoadAll());
                     _historyLoaded = true;
                 }
                 catch (Exception exception)
