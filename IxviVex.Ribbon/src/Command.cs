@@ -185,7 +185,7 @@ public sealed class Command : IExternalApplication
             AddOrGetButton(appsPanel, desktopAppsData);
 
             _uiApplication = application;
-            application.Idling += HideChatPaneOnStartup;
+            application.Idling += OnFirstIdling;
 
             return Result.Succeeded;
         }
@@ -199,7 +199,7 @@ public sealed class Command : IExternalApplication
 
     public Result OnShutdown(UIControlledApplication application)
     {
-        application.Idling -= HideChatPaneOnStartup;
+        application.Idling -= OnFirstIdling;
         _uiApplication = null;
         // Stopped before the dispatcher shuts down, so no tool request from the server reaches a
         // dispatcher that is already gone.
@@ -208,7 +208,7 @@ public sealed class Command : IExternalApplication
         return Result.Succeeded;
     }
 
-    private void HideChatPaneOnStartup(object? sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
+    private void OnFirstIdling(object? sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
     {
         var uiApp = _uiApplication;
         if (uiApp is null)
@@ -216,7 +216,7 @@ public sealed class Command : IExternalApplication
 
         // Unsubscribes on the first Idling call, so the server start and pane hide run only once
         // per session; clearing the field makes any queued repeat call return early.
-        uiApp.Idling -= HideChatPaneOnStartup;
+        uiApp.Idling -= OnFirstIdling;
         _uiApplication = null;
 
         // The sender is a UIApplication during Idling; the process main window handle is only a
