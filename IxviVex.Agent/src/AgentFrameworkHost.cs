@@ -437,9 +437,9 @@ public static class AgentFrameworkHost
                 {
                     foreach (var c in lastToolMessage.Contents)
                     {
-                        if (c is FunctionResultContent fr && fr.Result != null)
+                        if (c is FunctionResultContent functionResult && functionResult.Result != null)
                         {
-                            var raw = fr.Result.ToString() ?? "";
+                            var raw = functionResult.Result.ToString() ?? "";
                             // Try to format nicely if it is JSON
                             try {
                                 using var doc = JsonDocument.Parse(raw);
@@ -453,14 +453,14 @@ public static class AgentFrameworkHost
                                     text = msg.GetString();
                                     break;
                                 }
-                                else if (doc.RootElement.TryGetProperty("total_found", out var tf))
+                                else if (doc.RootElement.TryGetProperty("total_found", out var totalFound))
                                 {
-                                    text = $"Found {tf.GetInt32()} element(s) in the model.";
+                                    text = $"Found {totalFound.GetInt32()} element(s) in the model.";
                                     break;
                                 }
-                                else if (doc.RootElement.TryGetProperty("status", out var st) && !string.IsNullOrWhiteSpace(st.GetString()))
+                                else if (doc.RootElement.TryGetProperty("status", out var status) && !string.IsNullOrWhiteSpace(status.GetString()))
                                 {
-                                    text = st.GetString();
+                                    text = status.GetString();
                                     break;
                                 }
                                 else if (doc.RootElement.ValueKind != JsonValueKind.Undefined)
@@ -472,8 +472,8 @@ public static class AgentFrameworkHost
                         }
                     }
                 }
-                // A JSON "message" or "status" property that is null yields a null text, which
-                // also lands in this default.
+                // A JSON "message" property that is null yields a null text, which also lands in
+                // this default.
                 if (text == null)
                 {
                     text = "No action was performed. Please clarify your request or specify the element/view.";
@@ -509,9 +509,9 @@ public static class AgentFrameworkHost
         // than what was sent.
         if (inputTokens <= 0)
         {
-            var instructionLength = AgentInstructions.Length +
-                                    window.Sum(m => m.Content?.Length ?? 0);
-            inputTokens = Math.Max(1, (long)Math.Ceiling(instructionLength / 3.8));
+            var inputCharacterCount = AgentInstructions.Length +
+                                      window.Sum(m => m.Content?.Length ?? 0);
+            inputTokens = Math.Max(1, (long)Math.Ceiling(inputCharacterCount / 3.8));
         }
 
         if (outputTokens <= 0)
