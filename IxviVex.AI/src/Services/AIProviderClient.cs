@@ -120,7 +120,7 @@ public sealed class AIProviderClient
     {
         if (string.IsNullOrWhiteSpace(modelId)) throw new ArgumentException("Select or enter a model ID.", nameof(modelId));
         // A request capped at 16 output tokens checks key, model and endpoint together at minimal
-        // cost; OpenAI takes max_completion_tokens where the others take max_tokens.
+        // cost; OpenAI takes max_completion_tokens, Gemini maxOutputTokens and the others max_tokens.
         var (path, body) = _provider switch
         {
             AIProvider.Claude => ("v1/messages", JsonSerializer.Serialize(new { model = modelId, max_tokens = 16, messages = new[] { new { role = "user", content = "Reply with OK." } } })),
@@ -297,9 +297,9 @@ public sealed class AIProviderClient
 
     private static string GetDisplayName(JsonElement item, string fallback)
     {
-        if (item.TryGetProperty("display_name", out var display) && !string.IsNullOrWhiteSpace(display.GetString())) return display.GetString()!;
-        if (item.TryGetProperty("displayName", out var display2) && !string.IsNullOrWhiteSpace(display2.GetString())) return display2.GetString()!;
-        if (item.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(n.GetString())) return n.GetString()!;
+        if (item.TryGetProperty("display_name", out var snakeCaseDisplayName) && !string.IsNullOrWhiteSpace(snakeCaseDisplayName.GetString())) return snakeCaseDisplayName.GetString()!;
+        if (item.TryGetProperty("displayName", out var camelCaseDisplayName) && !string.IsNullOrWhiteSpace(camelCaseDisplayName.GetString())) return camelCaseDisplayName.GetString()!;
+        if (item.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(name.GetString())) return name.GetString()!;
         return fallback;
     }
     /// <summary>
